@@ -1,0 +1,173 @@
+using System;
+using System.Threading;
+
+using Plugin.Selbetia.Ble.Abstractions;
+using Android.Bluetooth;
+using Android.Runtime;
+using Plugin.Selbetia.Ble.Abstractions.EventArgs;
+using System.Collections.Generic;
+using System.Globalization;
+
+namespace Plugin.Selbetia.Ble
+{
+    public class GattCallback : BluetoothGattCallback {
+		protected Ble _parent;
+        DateTime old = DateTime.Now;
+        /// <param name="parent">Creator of this class</param>
+        public GattCallback(Ble parent) {
+            _parent = parent;
+        }
+       
+        /// <param name="gatt">Gatt.</param>
+        /// <param name="status">Status.</param>
+        /// <param name="newState">New state.</param>
+        public override void OnConnectionStateChange(BluetoothGatt gatt, [GeneratedEnum] GattStatus status, [GeneratedEnum] ProfileState newState)
+        {
+		
+            base.OnConnectionStateChange(gatt, status, newState);
+            switch (newState)
+            {
+                case ProfileState.Disconnected:
+
+
+                    Ble.IAdapterConnectStatus = AdapterConnectStatus.STATE_DISCONNECTED;
+                    Console.WriteLine("斷線成功");
+                    Ble.allCharacteristic.Clear();
+
+                    Ble.timer_wait_change(false);
+                    Ble.allCharacteristic = new List<GattCharacteristicHandler>();
+                    Ble.SelbetiaCharacteristic.Clear();
+                    Ble.SelbetiaCharacteristic = new List<BleDevice>();
+                    Ble.SelbetiaCharacteristic_on = null;
+
+                    this._parent.GattCallback(3); //ON DISCONECT 動作
+                    gatt.Close();
+                    break;
+                case ProfileState.Connecting:
+                    Console.WriteLine("連接成功");
+                    this._parent.GattCallback(2);
+                    break;
+                case ProfileState.Connected:
+                    Ble.IAdapterConnectStatus = AdapterConnectStatus.STATE_CONNECTED;
+                    Thread.Sleep(150);
+                    gatt.DiscoverServices();
+
+                    Ble.timer_wait_change(true);
+                   
+                    Console.WriteLine("連接成功");
+                   this._parent.GattCallback(1);
+                    break;
+                case ProfileState.Disconnecting:
+                    break;
+            }
+		}
+        public override void OnServicesDiscovered(BluetoothGatt gatt, GattStatus status)
+        {
+            base.OnServicesDiscovered(gatt, status);
+
+            IEnumerable<BluetoothGattService> abc = gatt.Services;
+
+            Ble.gattServer = gatt.Services;
+        }
+        public override void OnCharacteristicRead(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, [GeneratedEnum] GattStatus status)
+        {
+
+            if (status == GattStatus.Success)
+            {
+                byte[] data_temp = characteristic.GetValue();
+                string[] info = BitConverter.ToString(data_temp).Split('-');
+                if (Ble.IsPedometer)
+                {
+
+                    string[] pedometerinfo = BitConverter.ToString(data_temp).Split('-');
+
+                    if (data_temp.Length >= 10)
+                    {
+                        int qq = 0;
+                        string walk_byte = pedometerinfo[8] + pedometerinfo[9];
+                        string Datestr = pedometerinfo[6].ToString() + pedometerinfo[7].ToString();
+
+                        int step = int.Parse(walk_byte, System.Globalization.NumberStyles.HexNumber);
+                        int datestr = int.Parse(Datestr, System.Globalization.NumberStyles.HexNumber);
+
+                        DateTime date = DateTime.Now.AddMinutes((-datestr*Ble.run_time_stamp));
+
+                        if (data_temp.Length >= 11)
+                        {
+                            qq = data_temp[10];
+                        }
+                        
+                        if (pedometerinfo[2] != System.DateTime.Now.ToString("MM") || pedometerinfo[3] != System.DateTime.Now.ToString("dd"))
+                        {
+                            Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevices.Peddle_Meter);
+                        }
+                        else if (255 == data_temp[8] && data_temp[9] == 255 && data_temp[6] == 0 || data_temp[7] == 0)
+                        {
+                            Ble.IsPedometer = false;
+                        }
+                        else
+                        {
+                            Database.SaveSqlite_walkdata(date, step, qq, walk_byte);
+                            Ble.Check_Sqlite_sleepdata_string = Ble.Check_Sqlite_sleepdata_string + "," + date.ToString("yyyyMMddHHmmss") + qq; ;
+                            Ble.Check_Sqlite_walkdata_string = Ble.Check_Sqlite_walkdata_string +"," + date.ToString("yyyyMMddHHmmss") + walk_byte; ;
+                            Ble.Pedometer.Add(new Data { DateTime=date, Step=step, Quality =qq, Step_byte = walk_byte   }) ;
+                            Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevices.Peddle_Meter);
+                        }
+
+                       
+                    }
+                    else
+                    {
+                        Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevices.Peddle_Meter);
+                    }
+
+                }
+                else
+                {
+                    Ble.data = data_temp;
+                }
+            }
+        }
+        public void onCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, [GeneratedEnum] GattStatus status)
+        {
+        }
+        public override void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic)
+        {
+            if (Ble.SelbetiaCharacteristic_on !=null)
+            {
+                if (Ble.SelbetiaCharacteristic_on.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f5") {
+
+                    byte[] data = characteristic.GetValue();
+                    Ble.SelbetiaCharacteristic_on.QuickFingerTriggerEvent_f(data);
+                }
+                if (Ble.SelbetiaCharacteristic_on.Id == gatt.Device.Address && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f3")//raw data
+                {
+                    DateTime old1 = DateTime.Now;
+                  TimeSpan d=  old1.Subtract(old);
+                    Ble.countaa++;
+                    Ble.countbb += d.Milliseconds;
+                    if (Ble.countbb >= 1000)
+                    {
+                        Ble.countbb = 0;
+                        Ble.countaa = 0;
+                    }
+                    old = DateTime.Now;
+                    byte[] data = characteristic.GetValue();
+                    Ble.SelbetiaCharacteristic_on.QuickRawDataEvent_f(data);
+
+                }
+                if (Ble.SelbetiaCharacteristic_on.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f1")//HRSPO2BP
+                {
+                    byte[] data = characteristic.GetValue();
+                    Ble.SelbetiaCharacteristic_on.QuickHRSPO2BPEvent_f(data);
+                }
+
+                if (Ble.SelbetiaCharacteristic_on.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34ff")//quickconfig
+                {
+                   byte[]  data = characteristic.GetValue();
+                    Ble.SelbetiaCharacteristic_on.QuickConfigEvent_f(data);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,157 @@
+using System;
+using Android.Bluetooth;
+using System.Threading.Tasks;
+using Java.Util;
+using System.Linq;
+
+
+namespace Plugin.Selbetia.Ble
+{
+    public class GattCharacteristicHandler
+    {
+
+        public string Uuid { get { return IUuid; } }
+        private string IUuid { get; set; }
+        public bool isNotify { get { return IisNotify; } }
+        private bool IisNotify { get; set; }
+        public event EventHandler<byte[]> NotifyEvent = (b, e) => { };
+        public delegate void StringHandler(string s);
+        public delegate void printString(string s);
+
+        private BluetoothGattDescriptor descriptor;
+        protected BluetoothGattCharacteristic this_cha;
+        public GattCharacteristicHandler(string uuid)
+        {
+            IisNotify = false;
+            IUuid = uuid;
+            this.Find();
+        }
+
+        public bool CanRead()
+        {
+            if ((this_cha.Properties & GattProperty.Read) == (GattProperty)0)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        public bool CanWrite()
+        {
+            if ((this_cha.Properties & GattProperty.Write) == (GattProperty)0)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        public bool CanNotify()
+        {
+            if ((this_cha.Properties & GattProperty.Notify) == (GattProperty)0)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        private void Find()
+        {
+            foreach (BluetoothGattService bluetoothGattService in Ble.gattServer)
+            {
+                foreach (BluetoothGattCharacteristic bluetoothGattCharacteristic in bluetoothGattService.Characteristics)
+                {
+                    if (bluetoothGattCharacteristic.Uuid.ToString() == this.IUuid)
+                    {
+                        this.this_cha = bluetoothGattCharacteristic;
+                    }
+                }
+            }
+        }
+
+
+        public void Dispose()
+        {
+            if (descriptor != null) { this.StopNotify(); }
+            IisNotify = false;
+            this_cha = null;
+            GC.SuppressFinalize(this);
+        }
+
+        public async Task<byte[]> ReadCallBack()
+        {
+                if (this_cha == null)
+                {
+                    Find();
+                }
+
+                if (this_cha != null)
+                {
+                Ble.data = null;
+                    Ble.bluetoothGatt.ReadCharacteristic(this_cha);
+                }
+                await Task.Delay(500);
+                return Ble.data;
+        }
+
+
+        public void Write(byte[] bytes)
+        {
+            if (this_cha == null)
+            {
+                Find();
+            }
+
+            if (this_cha != null)
+            {
+                this_cha.SetValue(bytes);
+                Ble.bluetoothGatt.WriteCharacteristic(this_cha);
+            }
+
+        }
+
+        public void Notify()
+        {
+            if (this_cha == null)
+            {
+                Find();
+            }
+            if (this_cha != null)
+            {
+                Ble.bluetoothGatt.SetCharacteristicNotification(this_cha, true);
+                if (descriptor == null)
+                {
+                    IisNotify = true;
+                    Ble.allCharacteristic.Add(this);
+                    this.descriptor = this_cha.GetDescriptor(UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
+                    this.descriptor.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray<byte>());
+                    Ble.bluetoothGatt.WriteDescriptor(this.descriptor);
+                }
+            }
+        }
+
+        public void StopNotify()
+        {
+            if (this.descriptor != null)
+            {
+                if (Ble.allCharacteristic.Contains(this))
+                {
+                    Ble.allCharacteristic.Remove(this);
+                }
+                IisNotify = false;
+                this.descriptor = this_cha.GetDescriptor(UUID.FromString(
+                    "00002902-0000-1000-8000-00805f9b34fb"));
+                this.descriptor.SetValue(BluetoothGattDescriptor.DisableNotificationValue.ToArray<byte>());
+                Ble.bluetoothGatt.WriteDescriptor(this.descriptor);
+                this.descriptor.Dispose();
+                this.descriptor = null;
+            }
+        }
+
+        public void Notifycall(byte[] s)
+        {
+
+            NotifyEvent(this, s);
+            
+        }
+    }
+}

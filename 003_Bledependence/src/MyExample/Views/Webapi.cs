@@ -1,0 +1,12 @@
+namespace Plugin.Selbetia.Ble
+{
+    class Webapi
+    {
+        public Webapi()
+        {
+
+        }
+
+      
+    }
+}
