@@ -1,11 +1,9 @@
 using App1.api;
 using FFImageLoading.Forms;
-using Plugin.Selbetia.Ble.Abstractions.Eto;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 
 namespace App1

@@ -4,7 +4,6 @@ using System.Threading;
 using Plugin.Selbetia.Ble.Abstractions;
 using Android.Bluetooth;
 using Android.Runtime;
-using Plugin.Selbetia.Ble.Abstractions.EventArgs;
 using System.Collections.Generic;
 using System.Globalization;
 
@@ -133,6 +132,10 @@ namespace Plugin.Selbetia.Ble
         }
         public override void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic)
         {
+            foreach (GattCharacteristicHandler handler in new List<GattCharacteristicHandler>(Ble.allCharacteristic))
+            {
+                if (handler.Uuid == characteristic.Uuid.ToString()) { handler.Notifycall(characteristic.GetValue()); }
+            }
             if (Ble.SelbetiaCharacteristic_on !=null)
             {
                 if (Ble.SelbetiaCharacteristic_on.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f5") {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Plugin.Selbetia.Ble.Abstractions;
 using Android.Bluetooth.LE;
 using Java.Util;
-using Java.IO;
 using Android.OS;
 using Android.Runtime;
 

@@ -4,7 +4,14 @@ namespace Plugin.Selbetia.Ble.Abstractions
     {
         None = 0,
         Connecting = 1,        
-        Connected = 2
+        Connected = 2,
+        Disconnect = None,
+        STATE_DISCONNECTED = Disconnect,
+        Idle = Connecting,
+        Connect = Connected,
+        STATE_CONNECTED = Connected,
+        OnServiceConnected = Connected,
+        Opened = Connected
     }
 }
 
@@ -12,5 +19,9 @@ public enum SampleRateDraw
 {
     fifty = 0,
     hundred = 1,
-    twohundred = 2
+    twohundred = 2,
+    draw50ms = fifty,
+    draw100ms = hundred,
+    draw200ms = twohundred,
+    Ecg_Ppg_400Hz = 3
 }

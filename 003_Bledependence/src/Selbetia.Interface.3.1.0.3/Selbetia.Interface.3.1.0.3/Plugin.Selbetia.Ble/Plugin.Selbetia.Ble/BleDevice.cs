@@ -7,12 +7,9 @@ using Android.Content;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
-using Android.Widget;
 using Java.Util;
-using Java.Util.Concurrent;
 using System.Threading.Tasks;
 using Plugin.Selbetia.Ble.Abstractions;
-using Log = Android.Util.Log;
 
 namespace Plugin.Selbetia.Ble
 {
@@ -553,6 +550,7 @@ namespace Plugin.Selbetia.Ble
                             var new_ppg_low = ppg_low.ToArray();
                             var new_ecg_hight = ecg_hight.ToArray();
                             var new_ecg_low = ecg_low.ToArray();
+                            Database.SaveSqlite_biodata(DateTime.Now, 0, "", new_ir_hight, new_ir_low, new_ppg_hight, new_ppg_low, new_ecg_hight, new_ecg_low, true);
 
                             ir_hight.Clear();
                             ir_low.Clear();
