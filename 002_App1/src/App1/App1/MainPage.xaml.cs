@@ -687,6 +687,7 @@ namespace App1
         //停止量測
         private async void stop()
         {
+            MessagingCenter.Send("keep_screen_off", "call");
             set = true;
             button_open();
             if (now_open_type != 0)

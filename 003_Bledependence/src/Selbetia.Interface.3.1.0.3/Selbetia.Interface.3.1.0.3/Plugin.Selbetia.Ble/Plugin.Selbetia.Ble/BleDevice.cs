@@ -252,7 +252,7 @@ namespace Plugin.Selbetia.Ble
 
                 if (RealTimeClockCharacteristic != null)
                 {
-                    var time = DateTime.Now.ToString("yyyy:MM:dd:HH:mm:ss").Split(':');
+                    var time = D.ToString("yyyy:MM:dd:HH:mm:ss").Split(':');
                     var year = time[0].Substring(0, 2);
                     var year1 = time[0].Substring(2);
                     Byte[] values = { string_to_byte(year), string_to_byte(year1), string_to_byte(time[1]), string_to_byte(time[2]), string_to_byte(time[3]), string_to_byte(time[4]), string_to_byte(time[5]) };

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace Cardiolink.Tests
+{
+    // Runs the phone stand-in (stubs/Phone) as a child process: commands on its standard input, what it prints kept line by line.
+    public sealed class Phone : IDisposable
+    {
+        readonly Process process;
+        readonly List<string> lines = new List<string>();
+        int seen;
+
+        public Phone(string home, string wristbands = null, string location = "on", int speed = 1)
+        {
+            string repo = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "Cardiolink.slnx"))) { repo = Path.GetDirectoryName(repo); }
+            string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+            var start = new ProcessStartInfo("dotnet", Path.Combine(repo, "stubs", "Phone", "bin", config, "net10.0", "Phone.dll"))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
+            start.Environment["HOME"] = home;
+            start.Environment["PHONE_LOCATION"] = location;
+            start.Environment["WRISTBAND_SPEED"] = speed.ToString();
+            if (wristbands != null)
+            {
+                File.WriteAllText(Path.Combine(home, "wristbands.txt"), wristbands);
+                start.Environment["WRISTBANDS"] = Path.Combine(home, "wristbands.txt");
+            }
+            process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) { lock (lines) { lines.Add(e.Data); Monitor.PulseAll(lines); } } };
+            process.BeginOutputReadLine();
+        }
+
+        public static string NewHome()
+        {
+            return Path.Combine(Path.GetTempPath(), "cardiolink-phone-" + Guid.NewGuid().ToString("N"));
+        }
+
+        public void Send(string command)
+        {
+            process.StandardInput.WriteLine(command);
+            process.StandardInput.Flush();
+        }
+
+        // Waits for a line holding text, printed after the last one waited for; returns it.
+        public string WaitFor(string text, int seconds = 60)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            lock (lines)
+            {
+                while (true)
+                {
+                    for (; seen < lines.Count; seen++)
+                    {
+                        if (lines[seen].Contains(text)) { return lines[seen++]; }
+                    }
+                    if (DateTime.Now > until || process.HasExited)
+                    {
+                        Assert.Fail("no '" + text + "' in:\n" + string.Join("\n", lines));
+                    }
+                    Monitor.Wait(lines, 200);
+                }
+            }
+        }
+
+        // What `show` prints, up to the line that the phone prints after it.
+        public string Show()
+        {
+            Send("show");
+            Send("wait 0");
+            return "";
+        }
+
+        public string Output()
+        {
+            lock (lines) { return string.Join("\n", lines); }
+        }
+
+        public void Quit()
+        {
+            Send("quit");
+            process.WaitForExit(30000);
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) { process.Kill(true); }
+            process.Dispose();
+        }
+    }
+}
