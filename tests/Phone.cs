@@ -18,7 +18,7 @@ namespace Cardiolink.Tests
         {
             string repo = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "Cardiolink.slnx"))) { repo = Path.GetDirectoryName(repo); }
-            string config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Parent.Name;
+            string config = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent.Name;
             var start = new ProcessStartInfo("dotnet", Path.Combine(repo, "stubs", "Phone", "bin", config, "net10.0", "Phone.dll"))
             {
                 RedirectStandardInput = true,
@@ -53,14 +53,21 @@ namespace Cardiolink.Tests
         // Waits for a line holding text, printed after the last one waited for; returns it.
         public string WaitFor(string text, int seconds = 60)
         {
+            int at = Find(text, seen, seconds);
+            seen = at + 1;
+            lock (lines) { return lines[at]; }
+        }
+
+        int Find(string text, int from, int seconds)
+        {
             var until = DateTime.Now.AddSeconds(seconds);
             lock (lines)
             {
                 while (true)
                 {
-                    for (; seen < lines.Count; seen++)
+                    for (int i = from; i < lines.Count; i++)
                     {
-                        if (lines[seen].Contains(text)) { return lines[seen++]; }
+                        if (lines[i].Contains(text)) { return i; }
                     }
                     if (DateTime.Now > until || process.HasExited)
                     {
@@ -71,12 +78,28 @@ namespace Cardiolink.Tests
             }
         }
 
-        // What `show` prints, up to the line that the phone prints after it.
+        // What `show` prints of the visible page; it leaves the lines that WaitFor has still to see.
         public string Show()
         {
+            int from;
+            lock (lines) { from = lines.Count; }
             Send("show");
-            Send("wait 0");
-            return "";
+            int head = Find("(screen kept on:", from, 30), end = Find("[end]", head, 30);
+            lock (lines) { return string.Join("\n", lines.GetRange(head, end - head)); }
+        }
+
+        // Shows the page until it holds text (or, with gone, until it no longer does).
+        public string ShowUntil(string text, bool gone = false, int seconds = 60)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            string page = Show();
+            while (page.Contains(text) == gone && DateTime.Now < until)
+            {
+                Thread.Sleep(500);
+                page = Show();
+            }
+            Assert.True(page.Contains(text) != gone, page);
+            return page;
         }
 
         public string Output()
