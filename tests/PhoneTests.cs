@@ -78,7 +78,7 @@ namespace Cardiolink.Tests
             }
         }
 
-        static Phone Measure(string wristbands = Bands, int speed = 20)
+        static Phone Measure(string wristbands = Bands, int speed = 1)
         {
             var phone = Start(Phone.NewHome(), wristbands, "on", speed);
             phone.Send("tap str_btn");
@@ -96,7 +96,7 @@ namespace Cardiolink.Tests
         [Fact]
         public void MeasurementEndsInTheResultChart()
         {
-            using (var phone = Measure())
+            using (var phone = Measure(Bands, 10))
             {
                 phone.WaitFor("ECG量測中");
                 phone.WaitFor("剩餘時間:");
