@@ -102,11 +102,6 @@ namespace Cardiolink.Tests
             return page;
         }
 
-        public string Output()
-        {
-            lock (lines) { return string.Join("\n", lines); }
-        }
-
         public void Quit()
         {
             Send("quit");

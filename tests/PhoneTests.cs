@@ -20,11 +20,8 @@ namespace Cardiolink.Tests
         [Fact]
         public void StartAsksForLocationOpensItsSettingsAndShowsNotConnected()
         {
-            using (var phone = new Phone(Phone.NewHome(), Bands, "off"))
+            using (var phone = Start(Phone.NewHome(), Bands, "off"))
             {
-                phone.WaitFor("[page] MainPage");
-                phone.WaitFor("[alert] 權限");
-                phone.Send("yes");
                 phone.WaitFor("[screen] android.settings.LOCATION_SOURCE_SETTINGS");
                 phone.Send("back");
                 Assert.Contains("connected_txt: 未連接", phone.Show());

@@ -65,13 +65,11 @@ namespace Cardiolink.Tests
             Ble.Pedometer = new List<Data>();
             var marker = new BluetoothGattCharacteristic(UUID.FromString("a250df79-1b6e-47d0-906d-0069e61a4a3a"), GattProperty.Read, GattPermission.Read);
             var now = DateTime.Now;
-            marker.SetValue(new byte[] { 0, 0, Bcd(now.Month), Bcd(now.Day), 0, 0, 0, 0, 255, 255, 0 });
+            marker.SetValue(new byte[] { 0, 0, Wristbands.Bcd(now.Month), Wristbands.Bcd(now.Day), 0, 0, 0, 0, 255, 255, 0 });
             new GattCallback(null).OnCharacteristicRead(null, marker, GattStatus.Success);
             Assert.False(Ble.IsPedometer);
             Assert.Empty(Ble.Pedometer);
         }
-
-        static byte Bcd(int v) { return (byte)(v / 10 * 16 + v % 10); }
 
         [Fact]
         public void DatabaseRangesLimitsDeletionAndSleeping()

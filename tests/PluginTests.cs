@@ -171,7 +171,7 @@ namespace Cardiolink.Tests
             Ble.IsPedometer = true;
             var yesterday = DateTime.Now.AddDays(-1);
             var other = new BluetoothGattCharacteristic(UUID.FromString("a250df79-1b6e-47d0-906d-0069e61a4a3a"), GattProperty.Read, GattPermission.Read);
-            other.SetValue(new byte[] { 0x20, 0, Bcd(yesterday.Month), Bcd(yesterday.Day), 0, 0, 0, 1, 0x10, 0xE1, 0 });
+            other.SetValue(new byte[] { 0x20, 0, Wristbands.Bcd(yesterday.Month), Wristbands.Bcd(yesterday.Day), 0, 0, 0, 1, 0x10, 0xE1, 0 });
             Ble._gattCallback.OnCharacteristicRead(Ble.bluetoothGatt, other, GattStatus.Success);
             await Until(() => !Ble.IsPedometer);
             Assert.Equal(900, Ble.Pedometer.Sum(r => r.Step));
@@ -179,8 +179,6 @@ namespace Cardiolink.Tests
             ble.DeleteOldData(DateTime.Now.AddMinutes(1));
             Assert.Empty(await ble.GetWalkDataFile(ble.UserId, DateTime.Today, DateTime.Now.AddMinutes(1)));
         }
-
-        static byte Bcd(int v) { return (byte)(v / 10 * 16 + v % 10); }
 
         [Fact]
         public async Task CharacteristicHandlerReadsWritesAndNotifies()

@@ -20,5 +20,8 @@ namespace Cardiolink.Tests
             Environment.SetEnvironmentVariable("WRISTBAND_SPEED", "5");
             given = true;
         }
+
+        // A month or day as the wristband sends it: its decimal digits as hex digits.
+        public static byte Bcd(int v) { return (byte)(v / 10 * 16 + v % 10); }
     }
 }

@@ -1,6 +1,7 @@
 // The plugin's one short example: scan, connect, read, measure and read back the saved history of a wristband.
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Plugin.Selbetia.Ble;
 using Plugin.Selbetia.Ble.Abstractions;
@@ -74,7 +75,7 @@ namespace Example
             {
                 var b = await ble.GetBioData(bio[bio.Count - 1].FileId);
                 var bb = await ble.GetBioData_byte(bio[bio.Count - 1].FileId);
-                Console.WriteLine("ECG file " + bio[bio.Count - 1].FileId + ": " + b.ECG.Length + " samples, ECG " + Min(b.ECG) + ".." + Max(b.ECG) + ", " + bb.ecg_h.Length + " bytes each");
+                Console.WriteLine("ECG file " + bio[bio.Count - 1].FileId + ": " + b.ECG.Length + " samples, ECG " + b.ECG.Min() + ".." + b.ECG.Max() + ", " + bb.ecg_h.Length + " bytes each");
             }
             var hl = await ble.GetHealthDataFileList("", from, to);
             Console.WriteLine("health files today: " + hl.Count);
@@ -90,8 +91,5 @@ namespace Example
             Console.WriteLine("status after disconnect: " + ble.AdapterConnectStatus);
             ble.Dispose();
         }
-
-        static int Min(int[] a) { int m = int.MaxValue; foreach (int v in a) { m = Math.Min(m, v); } return m; }
-        static int Max(int[] a) { int m = int.MinValue; foreach (int v in a) { m = Math.Max(m, v); } return m; }
     }
 }

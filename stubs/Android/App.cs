@@ -97,12 +97,11 @@ namespace Android.App
     {
         public static Activity Current { get; private set; }
         public Window Window { get; } = new Window();
-        public bool IsFinishing { get; private set; }
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnResume() { }
         protected virtual void OnStop() { }
-        public virtual void Finish() { IsFinishing = true; }
+        public virtual void Finish() { }
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }
 
         internal static void Launch(Type type)

@@ -273,12 +273,13 @@ namespace Android.Bluetooth
             byte[] b = Bcd(t);
             var p = new byte[] { (byte)(k >> 8), (byte)k, b[4], b[5], b[6], 0, 0, 255, 255, 255, 255 };
             if (k < 2) return p;
+            if (bpm == 0) { p[7] = p[8] = p[9] = p[10] = 0; return p; }
             double x = t.TimeOfDay.TotalSeconds;
             byte Value(double v) => (byte)Math.Max(0, Math.Min(254, Math.Round(v)));
-            p[7] = bpm == 0 ? (byte)0 : Value(bpm + 2 * Math.Sin(x / 7));
-            p[8] = bpm == 0 ? (byte)0 : Value(Math.Min(100, spo2 + Math.Sin(x / 11)));
-            p[9] = bpm == 0 ? (byte)0 : Value(sys + 3 * Math.Sin(x / 13));
-            p[10] = bpm == 0 ? (byte)0 : Value(dia + 2 * Math.Sin(x / 17));
+            p[7] = Value(bpm + 2 * Math.Sin(x / 7));
+            p[8] = Value(Math.Min(100, spo2 + Math.Sin(x / 11)));
+            p[9] = Value(sys + 3 * Math.Sin(x / 13));
+            p[10] = Value(dia + 2 * Math.Sin(x / 17));
             return p;
         }
 

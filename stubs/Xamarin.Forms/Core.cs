@@ -15,10 +15,9 @@ namespace Xamarin.Forms
     {
         public static Application Current { get; set; }
         public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
-        Page mainPage;
-        public Page MainPage { get => mainPage; set => mainPage = value; }
+        public Page MainPage { get; set; }
         // stand-in only: the page in front (top of the navigation stack)
-        public Page VisiblePage => mainPage is NavigationPage n ? n.CurrentPage : mainPage;
+        public Page VisiblePage => MainPage is NavigationPage n ? n.CurrentPage : MainPage;
 
         public Application()
         {

@@ -213,8 +213,7 @@ namespace Xamarin.Forms
         public IReadOnlyList<Page> NavigationStack => stack.ToList();
         public override IEnumerable<Element> LogicalChildren => new[] { CurrentPage };
 
-        static readonly HashSet<Page> withoutBar = new();
-        public static void SetHasNavigationBar(Page page, bool value) { if (value) withoutBar.Remove(page); else withoutBar.Add(page); }
+        public static void SetHasNavigationBar(Page page, bool value) { }  // no bar is drawn
 
         internal override void SendAppearing() => CurrentPage.SendAppearing();
         internal override void SendDisappearing() => CurrentPage.SendDisappearing();
