@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Cardiolink.Tests
@@ -103,10 +105,24 @@ namespace Cardiolink.Tests
                 Assert.Contains("量測結果", page);
                 Assert.DoesNotContain("FastLineSeries 0 points", page);
                 Assert.Contains("(screen kept on: no)", page);
+                // The time axis reaches the trace's last point.
+                var x = Regex.Match(page, @"X 0\.\.([\d.]+),.* x axis 0\.\.([\d.]+) ");
+                Assert.True(double.Parse(x.Groups[2].Value, CultureInfo.InvariantCulture) >= double.Parse(x.Groups[1].Value, CultureInfo.InvariantCulture), page);
                 phone.Send("tap MasterPage_Back.png");
                 phone.ShowUntil("量測結果", gone: true);
                 phone.Send("tap chart_ecg");
                 phone.ShowUntil("量測結果");
+            }
+        }
+
+        [Fact]
+        public void AFlatEcgEndsInAFailureNotTheChart()
+        {
+            using (var phone = Measure(Bands.Replace(" 72 98", " 0 98"), 10))
+            {
+                phone.WaitFor("量測完成");
+                phone.WaitFor("量測失敗，請重新量測");
+                Assert.DoesNotContain("量測結果", phone.Show());
             }
         }
 

@@ -20,7 +20,12 @@ namespace Cardiolink.Tests
         public PluginTests()
         {
             Wristbands.GiveDataFolder();
-            if (ble == null) { ble = CrossBle.Createble(); }
+            if (ble == null)
+            {
+                ble = CrossBle.Createble();
+                // Bluetooth is turned on after the plugin was made, as on a phone where it was off.
+                ((BluetoothManager)Android.App.Application.Context.GetSystemService("bluetooth")).Adapter.Enable();
+            }
             ble.UserId = "plugin" + Guid.NewGuid().ToString("N");
         }
 
@@ -176,6 +181,14 @@ namespace Cardiolink.Tests
             await Until(() => !Ble.IsPedometer);
             Assert.Equal(900, Ble.Pedometer.Sum(r => r.Step));
 
+            // A record whose index has a zero low byte is kept, not taken for the end marker.
+            Ble.Pedometer = new List<Data>();
+            Ble.IsPedometer = true;
+            other.SetValue(new byte[] { 0x20, 0, Wristbands.Bcd(DateTime.Now.Month), Wristbands.Bcd(DateTime.Now.Day), 0, 0, 1, 0, 0, 0x10, 0 });
+            Ble._gattCallback.OnCharacteristicRead(Ble.bluetoothGatt, other, GattStatus.Success);
+            await Until(() => !Ble.IsPedometer);
+            Assert.Equal(916, Ble.Pedometer.Sum(r => r.Step));
+
             ble.DeleteOldData(DateTime.Now.AddMinutes(1));
             Assert.Empty(await ble.GetWalkDataFile(ble.UserId, DateTime.Today, DateTime.Now.AddMinutes(1)));
         }
@@ -187,8 +200,10 @@ namespace Cardiolink.Tests
             var clock = new GattCharacteristicHandler("00000000-0000-1000-8000-00805f9b34f7");
             clock.Write(new byte[] { 0x20, 0x25, 0x11, 0x12, 0x13, 0x14, 0x15 });
             await Task.Delay(300);
-            var read = await clock.ReadCallBack();
-            Assert.Equal(new byte[] { 0x20, 0x25, 0x11, 0x12, 0x13, 0x14 }, read.Take(6));
+            // Two reads at once each get their own characteristic's value.
+            var read = await Task.WhenAll(clock.ReadCallBack(), new GattCharacteristicHandler("00002a19-0000-1000-8000-00805f9b34fb").ReadCallBack());
+            Assert.Equal(new byte[] { 0x20, 0x25, 0x11, 0x12, 0x13, 0x14 }, read[0].Take(6));
+            Assert.Equal(new byte[] { 55 }, read[1]);
 
             var config = new GattCharacteristicHandler("00000000-0000-1000-8000-00805f9b34ff");
             var notified = new TaskCompletionSource<byte[]>();

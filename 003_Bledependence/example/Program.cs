@@ -17,6 +17,8 @@ namespace Example
             Environment.SetEnvironmentVariable("HOME", home);
 
             IBle ble = CrossBle.Createble();
+            // The phone's Bluetooth is off until an app turns it on, as the app's MainActivity does.
+            ((Android.Bluetooth.BluetoothManager)Android.App.Application.Context.GetSystemService("bluetooth")).Adapter.Enable();
             ble.OnScanDevicesIn += (s, d) => Console.WriteLine("seen " + d.Name + " " + d.Id + " rssi " + d.Rssi);
             ble.AdapterStatusChange += (s, e) => Console.WriteLine("status " + e);
             ble.StartScanningForDevices();

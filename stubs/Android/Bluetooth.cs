@@ -37,8 +37,9 @@ namespace Android.Bluetooth
     {
         public BluetoothAdapter Adapter { get; } = new BluetoothAdapter();
 
+        // Gatt: the wristbands this phone is connected to as a client; GattServer: none, the app runs no GATT server.
         public IList<BluetoothDevice> GetConnectedDevices(ProfileType profile) =>
-            Wristband.All.Where(w => w.Link != null).Select(w => w.Device).ToList();
+            Wristband.All.Where(w => w.Link != null && profile == ProfileType.Gatt).Select(w => w.Device).ToList();
     }
 
     public class BluetoothAdapter
@@ -46,7 +47,8 @@ namespace Android.Bluetooth
         internal BluetoothAdapter() { }
         public bool IsEnabled { get; private set; }
         public bool Enable() { IsEnabled = true; return true; }
-        public BluetoothLeScanner BluetoothLeScanner { get; } = new BluetoothLeScanner();
+        readonly BluetoothLeScanner scanner = new BluetoothLeScanner();
+        public BluetoothLeScanner BluetoothLeScanner => IsEnabled ? scanner : null;
 
         public BluetoothDevice GetRemoteDevice(string address) =>
             Wristband.All.FirstOrDefault(w => w.Device.Address == address.ToUpperInvariant())?.Device ?? new BluetoothDevice(null, null, address);

@@ -72,11 +72,11 @@ namespace App1
                 {
                     load_icon_rowdata.IsVisible = false;
                     background.IsVisible = false;
-                    for (int i = 0; i < point_add.Count; i++)
+                    for (int i = 0; i < point_add.Count && ecg_filter_val == 1; i++)
                     {
                         point.Add(new ChartData(i / 100d, (point_add[i] / 100)));
                     }
-                    open_ecg();
+                    if (ecg_filter_val == 1) { open_ecg(); } else { connected_txt.Text = "量測失敗，請重新量測"; }
 
                     ecg_filter_val = 0;
 
@@ -1036,7 +1036,7 @@ namespace App1
             NumericalAxis numericalaxis = new NumericalAxis
             {
                 Minimum = 0,
-                Maximum = point.Count / 200d,
+                Maximum = point.Count / 100d,
                 ShowMinorGridLines = false
             };
             numericalaxis.ZoomFactor = Convert.ToDouble(4 / (numericalaxis.Maximum));

@@ -32,6 +32,7 @@ namespace Plugin.Selbetia.Ble
                     Ble.IAdapterConnectStatus = AdapterConnectStatus.STATE_DISCONNECTED;
                     Console.WriteLine("斷線成功");
                     Ble.allCharacteristic.Clear();
+                    foreach (string uuid in new List<string>(Ble.reads.Keys)) { Ble.ReadDone(uuid, null); }
 
                     Ble.timer_wait_change(false);
                     Ble.allCharacteristic = new List<GattCharacteristicHandler>();
@@ -70,7 +71,7 @@ namespace Plugin.Selbetia.Ble
         }
         public override void OnCharacteristicRead(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, [GeneratedEnum] GattStatus status)
         {
-
+            Ble.ReadDone(characteristic.Uuid.ToString(), status == GattStatus.Success ? characteristic.GetValue() : null);
             if (status == GattStatus.Success)
             {
                 byte[] data_temp = characteristic.GetValue();
@@ -100,7 +101,7 @@ namespace Plugin.Selbetia.Ble
                         {
                             Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevices.Peddle_Meter);
                         }
-                        else if (255 == data_temp[8] && data_temp[9] == 255 && data_temp[6] == 0 || data_temp[7] == 0)
+                        else if (255 == data_temp[8] && data_temp[9] == 255 && (data_temp[6] == 0 || data_temp[7] == 0))
                         {
                             Ble.IsPedometer = false;
                         }

@@ -26,6 +26,7 @@ namespace Plugin.Selbetia.Ble
         public static BluetoothGatt bluetoothGatt = null;
         protected BluetoothLeScanner bleScanner;
         public static byte[] data;
+        public static Dictionary<string, TaskCompletionSource<byte[]>> reads = new Dictionary<string, TaskCompletionSource<byte[]>>();
         public static IList<BluetoothGattService> gattServer = null;
         public static List<GattCharacteristicHandler> allCharacteristic = new List<GattCharacteristicHandler>();
         public static BleDevice SelbetiaCharacteristic_on = null;
@@ -193,6 +194,7 @@ namespace Plugin.Selbetia.Ble
             builder.SetScanMode(ScanMode.LowLatency);
             ScanSettings settings = builder.Build();
             List<ScanFilter> filters = new List<ScanFilter>();
+            bleScanner = bleAdapter.BluetoothLeScanner;
             bleScanner.StartScan(filters, settings, this);
         }
         /// <summary>
@@ -211,6 +213,7 @@ namespace Plugin.Selbetia.Ble
             builder.SetScanMode(ScanMode.LowLatency);
             ScanSettings settings = builder.Build();
             List<ScanFilter> filters = new List<ScanFilter>();
+            bleScanner = bleAdapter.BluetoothLeScanner;
             bleScanner.StartScan(filters, settings, this);
         }
         /// <summary>
@@ -220,6 +223,7 @@ namespace Plugin.Selbetia.Ble
         {
             this.isScanning = false;
             KnownDevice = "";
+            bleScanner = bleAdapter.BluetoothLeScanner;
             bleScanner.StopScan(this);
         }
         /// <summary>
@@ -320,10 +324,40 @@ namespace Plugin.Selbetia.Ble
             }
         }
 
+        /// <summary>
+        /// 讀取特徵值，等到這個特徵值的回傳
+        /// </summary>
+        public static Task<byte[]> Read(BluetoothGattCharacteristic characteristic)
+        {
+            TaskCompletionSource<byte[]> read;
+            lock (reads)
+            {
+                if (!reads.TryGetValue(characteristic.Uuid.ToString(), out read))
+                {
+                    read = reads[characteristic.Uuid.ToString()] = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+                }
+            }
+            if (!Ble.bluetoothGatt.ReadCharacteristic(characteristic))
+            {
+                ReadDone(characteristic.Uuid.ToString(), null);
+            }
+            return read.Task;
+        }
+
+        public static void ReadDone(string uuid, byte[] value)
+        {
+            TaskCompletionSource<byte[]> read;
+            lock (reads)
+            {
+                if (reads.TryGetValue(uuid, out read)) { reads.Remove(uuid); }
+            }
+            if (read != null) { read.TrySetResult(value); }
+        }
+
         public IDev ShowConnectedDevices()
         {
             BleDevice o = null;
-            var connectDevices = this.bleManager.GetConnectedDevices(ProfileType.GattServer);
+            var connectDevices = this.bleManager.GetConnectedDevices(ProfileType.Gatt);
             for (int i = 0; i < connectDevices.Count; i++)
             {
                 for (int j = 0; j < Ble.allDevices.Count; j++)

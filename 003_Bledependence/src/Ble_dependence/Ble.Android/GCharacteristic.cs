@@ -87,10 +87,10 @@ namespace Plugin.Selbetia.Ble
                 if (this_cha != null)
                 {
                 Ble.data = null;
-                    Ble.bluetoothGatt.ReadCharacteristic(this_cha);
+                    return await Ble.Read(this_cha);
                 }
                 await Task.Delay(500);
-                return Ble.data;
+                return null;
         }
 
 

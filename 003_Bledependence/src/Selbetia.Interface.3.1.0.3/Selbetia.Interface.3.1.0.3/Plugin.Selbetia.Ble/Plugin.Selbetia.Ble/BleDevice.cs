@@ -303,10 +303,11 @@ namespace Plugin.Selbetia.Ble
                     return 0;
                 }
                 QuickInit();
+                Task<byte[]> read = Task.FromResult<byte[]>(null);
                 if (Battery != null)
                 {
                     Ble.data = null;
-                    Ble.bluetoothGatt.ReadCharacteristic(Battery);
+                    read = Ble.Read(Battery);
                 }
                 else
                 {
@@ -314,7 +315,7 @@ namespace Plugin.Selbetia.Ble
                 }
 
                 await Task.Delay(500);
-                var data = Ble.data;
+                var data = await read;
                 if (data.Length == 1)
                 {
                     return data[0];
@@ -340,10 +341,11 @@ namespace Plugin.Selbetia.Ble
                 Write(verson);
                 await Task.Delay(500);
                 QuickInit();
+                Task<byte[]> read = Task.FromResult<byte[]>(null);
                 if (verson != null)
                 {
                     Ble.data = null;
-                    Ble.bluetoothGatt.ReadCharacteristic(verson);
+                    read = Ble.Read(verson);
                 }
                 else
                 {
@@ -351,7 +353,7 @@ namespace Plugin.Selbetia.Ble
                 }
 
                 await Task.Delay(500);
-                var data = Ble.data;
+                var data = await read;
                 if (data.Length > 9)
                 {
                     if (data[9] > 0)
@@ -390,10 +392,11 @@ namespace Plugin.Selbetia.Ble
             try
             {
                 QuickInit();
+                Task<byte[]> read = Task.FromResult<byte[]>(null);
                 if (RealTimeClockCharacteristic != null)
                 {
                     Ble.data = null;
-                    Ble.bluetoothGatt.ReadCharacteristic(RealTimeClockCharacteristic);
+                    read = Ble.Read(RealTimeClockCharacteristic);
                 }
                 else
                 {
@@ -401,7 +404,7 @@ namespace Plugin.Selbetia.Ble
                 }
 
                 await Task.Delay(500);
-                var data = Ble.data;
+                var data = await read;
                 if (data.Length == 7)
                 {
                     String[] strArr = BitConverter.ToString(data).Split('-');
