@@ -72,11 +72,12 @@ namespace App1
                 {
                     load_icon_rowdata.IsVisible = false;
                     background.IsVisible = false;
-                    for (int i = 0; i < point_add.Count && ecg_filter_val == 1; i++)
+                    if (ecg_filter_val != 1) { connected_txt.Text = "量測失敗，請重新量測"; ecg_filter_val = 0; return true; }
+                    for (int i = 0; i < point_add.Count; i++)
                     {
                         point.Add(new ChartData(i / 100d, (point_add[i] / 100)));
                     }
-                    if (ecg_filter_val == 1) { open_ecg(); } else { connected_txt.Text = "量測失敗，請重新量測"; }
+                    open_ecg();
 
                     ecg_filter_val = 0;
 

@@ -32,7 +32,7 @@ namespace Plugin.Selbetia.Ble
                     Ble.IAdapterConnectStatus = AdapterConnectStatus.STATE_DISCONNECTED;
                     Console.WriteLine("斷線成功");
                     Ble.allCharacteristic.Clear();
-                    foreach (string uuid in new List<string>(Ble.reads.Keys)) { Ble.ReadDone(uuid, null); }
+                    lock (Ble.reads) { foreach (string uuid in new List<string>(Ble.reads.Keys)) { Ble.ReadDone(uuid, null); } }
 
                     Ble.timer_wait_change(false);
                     Ble.allCharacteristic = new List<GattCharacteristicHandler>();

@@ -329,17 +329,18 @@ namespace Plugin.Selbetia.Ble
         /// </summary>
         public static Task<byte[]> Read(BluetoothGattCharacteristic characteristic)
         {
+            string uuid = characteristic.Uuid.ToString();
             TaskCompletionSource<byte[]> read;
             lock (reads)
             {
-                if (!reads.TryGetValue(characteristic.Uuid.ToString(), out read))
+                if (!reads.TryGetValue(uuid, out read))
                 {
-                    read = reads[characteristic.Uuid.ToString()] = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    read = reads[uuid] = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
                 }
             }
             if (!Ble.bluetoothGatt.ReadCharacteristic(characteristic))
             {
-                ReadDone(characteristic.Uuid.ToString(), null);
+                ReadDone(uuid, null);
             }
             return read.Task;
         }

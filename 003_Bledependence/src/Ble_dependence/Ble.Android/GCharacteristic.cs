@@ -89,7 +89,6 @@ namespace Plugin.Selbetia.Ble
                 Ble.data = null;
                     return await Ble.Read(this_cha);
                 }
-                await Task.Delay(500);
                 return null;
         }
 

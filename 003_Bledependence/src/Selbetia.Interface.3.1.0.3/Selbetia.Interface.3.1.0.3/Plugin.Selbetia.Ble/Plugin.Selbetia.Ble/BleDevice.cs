@@ -314,7 +314,6 @@ namespace Plugin.Selbetia.Ble
                     isinit = false;
                 }
 
-                await Task.Delay(500);
                 var data = await read;
                 if (data.Length == 1)
                 {
@@ -352,7 +351,6 @@ namespace Plugin.Selbetia.Ble
                     isinit = false;
                 }
 
-                await Task.Delay(500);
                 var data = await read;
                 if (data.Length > 9)
                 {
@@ -403,7 +401,6 @@ namespace Plugin.Selbetia.Ble
                     isinit = false;
                 }
 
-                await Task.Delay(500);
                 var data = await read;
                 if (data.Length == 7)
                 {
