@@ -27,18 +27,18 @@ namespace Plugin.Selbetia.Ble
         protected BluetoothLeScanner bleScanner;
         public static byte[] data;
         public static Dictionary<string, TaskCompletionSource<byte[]>> reads = new Dictionary<string, TaskCompletionSource<byte[]>>();
-        public static IList<BluetoothGattService> gattServer = null;
+        public static IList<BluetoothGattService> gattServices = null;
         public static List<GattCharacteristicHandler> allCharacteristic = new List<GattCharacteristicHandler>();
-        public static BleDevice SelbetiaCharacteristic_on = null;
-        public static List<BleDevice> SelbetiaCharacteristic = new List<BleDevice>();
+        public static BleDevice NotifyingDevice = null;
+        public static List<BleDevice> NotifyingDevices = new List<BleDevice>();
         public static List<BleDevice> allDevices = new List<BleDevice>();
 
-        public static int run_time_stamp = 10;
+        public static int record_interval = 10;
         public static List<Data> Pedometer = new List<Data>();
         public static string Check_Sqlite_walkdata_string = "";
         public static string Check_Sqlite_sleepdata_string = "";
         public static bool IsPedometer = false;
-        public static BleDevice PedometerDevices = null;
+        public static BleDevice PedometerDevice = null;
 
         public AdapterConnectStatus AdapterConnectStatus
         {
@@ -77,9 +77,9 @@ namespace Plugin.Selbetia.Ble
             return Database.GetSqlite_biodata_filelist(uid, start, end);
         }
 
-        public async Task<List<BioDataFileList>> GetBioDataFileListlimit(string uid, int start, int end)
+        public async Task<List<BioDataFileList>> GetBioDataFileListlimit(string uid, int Limit, int Offset)
         {
-            return Database.GetSqlite_biodata_filelist_l(uid, start, end);
+            return Database.GetSqlite_biodata_filelist_l(uid, Limit, Offset);
         }
 
         public async Task<List<HealthDataFileList>> GetHealthDataFileList(string uid, DateTime start, DateTime end)
@@ -87,9 +87,9 @@ namespace Plugin.Selbetia.Ble
             return Database.GetSqlite_healthdata_filelist(uid, start, end);
         }
 
-        public async Task<List<HealthDataFileList>> GetHealthDataFileListlimit(string uid, int start, int end)
+        public async Task<List<HealthDataFileList>> GetHealthDataFileListlimit(string uid, int Limit, int Offset)
         {
-            return Database.GetSqlite_healthdata_filelist_l(uid, start, end);
+            return Database.GetSqlite_healthdata_filelist_l(uid, Limit, Offset);
         }
 
 
@@ -136,8 +136,8 @@ namespace Plugin.Selbetia.Ble
 
         private static void HandleTimer()
         {
-            if (Ble.PedometerDevices != null && timer_wait && !is_ecg_open) {
-                Ble.PedometerDevices.TimerReadRTC();
+            if (Ble.PedometerDevice != null && timer_wait && !is_ecg_open) {
+                Ble.PedometerDevice.TimerReadRTC();
             }
         }
 
@@ -162,12 +162,12 @@ namespace Plugin.Selbetia.Ble
             }
             Ble.IAdapterConnectStatus = AdapterConnectStatus.Disconnect;
             
-            Ble.gattServer = null;
+            Ble.gattServices = null;
             Ble.data = null;
             Ble.Devices = new List<BluetoothDevice>();
             Ble.allCharacteristic = new List<GattCharacteristicHandler>();
-            Ble.SelbetiaCharacteristic = new List<BleDevice>();
-            Ble.SelbetiaCharacteristic_on = null;
+            Ble.NotifyingDevices = new List<BleDevice>();
+            Ble.NotifyingDevice = null;
             Ble.allDevices = new List<BleDevice>();
         }
         public void GattCallback(int type){
@@ -376,9 +376,9 @@ namespace Plugin.Selbetia.Ble
         public static string log = "";
 
         public static List<string> PendingMessages = new List<string>();
-        public static int countaa = 0;
+        public static int raw_data_count = 0;
 
-        public static int countbb = 0;
+        public static int raw_data_ms = 0;
 
     }
 }

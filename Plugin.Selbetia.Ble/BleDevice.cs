@@ -26,7 +26,7 @@ namespace Plugin.Selbetia.Ble
 
         private BluetoothGattDescriptor descriptor_rtc;
         private BluetoothGattDescriptor descriptor_finger;
-        private BluetoothGattDescriptor descriptor_rowdata;
+        private BluetoothGattDescriptor descriptor_rawdata;
         private BluetoothGattDescriptor descriptor_hr;
         private BluetoothGattDescriptor descriptor_config;
         public bool CanConnect { get; set; } = false;
@@ -36,16 +36,16 @@ namespace Plugin.Selbetia.Ble
 
         // Plugin.Selbetia service Characteristic
         private BluetoothGattCharacteristic Battery;
-        public BluetoothGattCharacteristic Peddle_Meter;
+        public BluetoothGattCharacteristic PedometerCharacteristic;
 
         public BluetoothGattCharacteristic RealTimeClockCharacteristic;
         private BluetoothGattCharacteristic finger;
-        private BluetoothGattCharacteristic rowdata;
+        private BluetoothGattCharacteristic rawdata;
         private BluetoothGattCharacteristic hr;
         private BluetoothGattCharacteristic config;
-        private BluetoothGattCharacteristic verson;
+        private BluetoothGattCharacteristic version;
         private Boolean Finger_IisNotify = false;
-        private Boolean rowdata_IisNotify = false;
+        private Boolean rawdata_IisNotify = false;
         private Boolean hr_IisNotify = false;
         private Boolean config_IisNotify = false;
         private int check_finger = 0;
@@ -74,7 +74,7 @@ namespace Plugin.Selbetia.Ble
         public List<Byte> ir_all = new List<Byte>();
         public List<Byte> ppg_all = new List<Byte>();
         public List<Byte> ecg_all = new List<Byte>();
-        private double count = 0, count_i = 0, count_e = 0, count_p = 0;
+        private double count = 0, sum_ir = 0, sum_ecg = 0, sum_ppg = 0;
         private int ecg = 0, ppg = 0, ir = 0;
         public int sp_rate = 10;
 
@@ -107,42 +107,42 @@ namespace Plugin.Selbetia.Ble
             }
             isinit = true;
             Database.deviceid = Name;
-            foreach (BluetoothGattService gattService in Ble.gattServer)
+            foreach (BluetoothGattService gattService in Ble.gattServices)
             {
-                foreach (BluetoothGattCharacteristic gatt in gattService.Characteristics)
+                foreach (BluetoothGattCharacteristic characteristic in gattService.Characteristics)
                 {
-                    if (gatt.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f7" && RealTimeClockCharacteristic == null)
+                    if (characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f7" && RealTimeClockCharacteristic == null)
                     {
-                        RealTimeClockCharacteristic = gatt;
+                        RealTimeClockCharacteristic = characteristic;
                     }
-                    if (gatt.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f5" && finger == null)
+                    if (characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f5" && finger == null)
                     {
-                        finger = gatt;
+                        finger = characteristic;
                     }
-                    if (gatt.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f3" && rowdata == null)
+                    if (characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f3" && rawdata == null)
                     {
-                        rowdata = gatt;
+                        rawdata = characteristic;
                     }
-                    if (gatt.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f1" && hr == null)
+                    if (characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f1" && hr == null)
                     {
-                        hr = gatt;
+                        hr = characteristic;
                     }
-                    if (gatt.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34ff" && config == null)
+                    if (characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34ff" && config == null)
                     {
-                        config = gatt;
+                        config = characteristic;
                     }
-                    if (gatt.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34ff" && verson == null)
+                    if (characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34ff" && version == null)
                     {
-                        verson = gatt;
+                        version = characteristic;
                     }
-                    if (gatt.Uuid.ToString() == "00002a19-0000-1000-8000-00805f9b34fb" && Battery == null)
+                    if (characteristic.Uuid.ToString() == "00002a19-0000-1000-8000-00805f9b34fb" && Battery == null)
                     {
-                        Battery = gatt;
+                        Battery = characteristic;
                     }
 
-                    if (gatt.Uuid.ToString() == "a250df79-1b6e-47d0-906d-0069e61a4a3a" && Peddle_Meter == null)
+                    if (characteristic.Uuid.ToString() == "a250df79-1b6e-47d0-906d-0069e61a4a3a" && PedometerCharacteristic == null)
                     {
-                        Peddle_Meter = gatt;
+                        PedometerCharacteristic = characteristic;
                     }
                 }
             }
@@ -154,7 +154,7 @@ namespace Plugin.Selbetia.Ble
             try
             {
                 QuickInit();
-                if (Peddle_Meter != null)
+                if (PedometerCharacteristic != null)
                 {
                     if (Ble.IsPedometer)
                     {
@@ -163,9 +163,9 @@ namespace Plugin.Selbetia.Ble
                     SelbetiaWriteRealTimeClock(DateTime.Now);
                     await Task.Delay(500);
 
-                    Ble.bluetoothGatt.ReadCharacteristic(Peddle_Meter);
+                    Ble.bluetoothGatt.ReadCharacteristic(PedometerCharacteristic);
                     await SelbetiaReadDeviceVersion();
-                    Ble.PedometerDevices = this;
+                    Ble.PedometerDevice = this;
 
                     Ble.Check_Sqlite_walkdata_string = "";
                     Ble.Check_Sqlite_sleepdata_string = "";
@@ -201,25 +201,25 @@ namespace Plugin.Selbetia.Ble
             {
                 return;
             }
-            Ble.PedometerDevices = this;
+            Ble.PedometerDevice = this;
             isinit = false;
-            Ble.gattServer = null;
+            Ble.gattServices = null;
 
             descriptor_rtc = null;
             descriptor_finger = null;
-            descriptor_rowdata = null;
+            descriptor_rawdata = null;
             descriptor_hr = null;
             descriptor_config = null;
 
 
             Battery = null;
-            Peddle_Meter = null;
-            RealTimeClockCharacteristic = (null);
-            finger = (null);
-            rowdata = (null);
-            hr = (null);
-            config = (null);
-            verson = (null);
+            PedometerCharacteristic = null;
+            RealTimeClockCharacteristic = null;
+            finger = null;
+            rawdata = null;
+            hr = null;
+            config = null;
+            version = null;
 
             Ble.ConnectToDeviceAsync(mDevice);
         }
@@ -266,7 +266,7 @@ namespace Plugin.Selbetia.Ble
 
             }
         }
-        public async void Write(BluetoothGattCharacteristic gatt)
+        public async void Write(BluetoothGattCharacteristic characteristic)
         {
             try
             {
@@ -275,7 +275,7 @@ namespace Plugin.Selbetia.Ble
                     return;
                 }
                 QuickInit();
-                if (gatt == null)
+                if (characteristic == null)
                 {
                     await Task.Delay(500);
                     QuickInit();
@@ -286,8 +286,8 @@ namespace Plugin.Selbetia.Ble
 
                 Byte[] value = { 0x5a, 0xA5 };
 
-                gatt.SetValue(value);
-                Ble.bluetoothGatt.WriteCharacteristic(gatt);
+                characteristic.SetValue(value);
+                Ble.bluetoothGatt.WriteCharacteristic(characteristic);
             }
             catch (Exception ec)
             {
@@ -337,14 +337,14 @@ namespace Plugin.Selbetia.Ble
                 {
                     return "";
                 }
-                Write(verson);
+                Write(version);
                 await Task.Delay(500);
                 QuickInit();
                 Task<byte[]> read = Task.FromResult<byte[]>(null);
-                if (verson != null)
+                if (version != null)
                 {
                     Ble.data = null;
-                    read = Ble.Read(verson);
+                    read = Ble.Read(version);
                 }
                 else
                 {
@@ -356,7 +356,7 @@ namespace Plugin.Selbetia.Ble
                 {
                     if (data[9] > 0)
                     {
-                        Ble.run_time_stamp = data[9];
+                        Ble.record_interval = data[9];
                     }
                 }
                 if (data.Length > 7)
@@ -482,11 +482,11 @@ namespace Plugin.Selbetia.Ble
                 }
                 EcgPpgMillisecond = 0;
                 QuickInit();
-                if (rowdata != null)
+                if (rawdata != null)
                 {
                     if (n == true)
                     {
-                        if (rowdata_IisNotify == false)
+                        if (rawdata_IisNotify == false)
                         {
                             TimerReadRTC();
                             Ble.is_ecg_open = true;
@@ -511,8 +511,8 @@ namespace Plugin.Selbetia.Ble
                             ecg_all = new List<byte>();
 
                             Ble.PendingMessages = new List<String>();
-                            Ble.countaa = 0;
-                            Ble.countbb = 0;
+                            Ble.raw_data_count = 0;
+                            Ble.raw_data_ms = 0;
                             Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + "----進入ecg量測----\n";
                             if (Finger_IisNotify == true)
                             {
@@ -534,8 +534,8 @@ namespace Plugin.Selbetia.Ble
                         Ble.is_ecg_open = true;
                         check_finger_type = 0;                             //1=生理訊號   2=健康訊號
                         check_finger = 0;
-                        await StopNotify(rowdata, 2);
-                        rowdata_IisNotify = false;
+                        await StopNotify(rawdata, 2);
+                        rawdata_IisNotify = false;
 
                         await Task.Delay(500);
                         QuickFingerTriggerNotify(false);
@@ -649,9 +649,7 @@ namespace Plugin.Selbetia.Ble
 
                         if (seg >= SelbetiaNotifyHealth_time && HR_fi != 0 && SPO2_fi != 0 && SYS_fi != 0 && DIA_fi != 0 && issavedata)
                         {
-                            var time1 = DateTime.Now;
-                            var a = true;
-                            Database.SaveSqlite_healthdata(time1, 0, "", HR_fi.ToString(), SPO2_fi.ToString(), SYS_fi.ToString(), DIA_fi.ToString(), a);
+                            Database.SaveSqlite_healthdata(DateTime.Now, 0, "", HR_fi.ToString(), SPO2_fi.ToString(), SYS_fi.ToString(), DIA_fi.ToString(), true);
                             seg = 0;
                             HR_fi = 0;
                             SPO2_fi = 0;
@@ -708,63 +706,63 @@ namespace Plugin.Selbetia.Ble
         public async Task Notify(BluetoothGattCharacteristic Characteristic, int type)
         {
             await Task.Delay(400);
-            Ble.SelbetiaCharacteristic_on = this;
-            if (Ble.SelbetiaCharacteristic.Contains(this) == false)
+            Ble.NotifyingDevice = this;
+            if (Ble.NotifyingDevices.Contains(this) == false)
             {
-                Ble.SelbetiaCharacteristic.Add(this);
+                Ble.NotifyingDevices.Add(this);
             }
             if (type == 1)
             {
                 Ble.bluetoothGatt.SetCharacteristicNotification(Characteristic, true);
-                bool status123 = true;
+                bool status = true;
                 if (descriptor_finger == null)
                 {
                     descriptor_finger = Characteristic.GetDescriptor(UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
                     descriptor_finger.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
-                    status123 = Ble.bluetoothGatt.WriteDescriptor(descriptor_finger);
+                    status = Ble.bluetoothGatt.WriteDescriptor(descriptor_finger);
                 }
                 else
                 {
                     descriptor_finger.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
-                    status123 = Ble.bluetoothGatt.WriteDescriptor(descriptor_finger);
+                    status = Ble.bluetoothGatt.WriteDescriptor(descriptor_finger);
                 }
-                Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]紅光(O)" + status123.ToString() + "\n";
+                Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]紅光(O)" + status.ToString() + "\n";
             }
             else if (type == 2)
             {
                 Ble.bluetoothGatt.SetCharacteristicNotification(Characteristic, true);
-                bool status123 = true;
-                if (descriptor_rowdata == null)
+                bool status = true;
+                if (descriptor_rawdata == null)
                 {
-                    descriptor_rowdata = Characteristic.GetDescriptor(UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
-                    descriptor_rowdata.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
-                    status123 = Ble.bluetoothGatt.WriteDescriptor(descriptor_rowdata);
+                    descriptor_rawdata = Characteristic.GetDescriptor(UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
+                    descriptor_rawdata.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
+                    status = Ble.bluetoothGatt.WriteDescriptor(descriptor_rawdata);
                 }
                 else
                 {
-                    descriptor_rowdata.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
-                    status123 = Ble.bluetoothGatt.WriteDescriptor(descriptor_rowdata);
+                    descriptor_rawdata.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
+                    status = Ble.bluetoothGatt.WriteDescriptor(descriptor_rawdata);
                 }
-                Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]ecg量測(O)" + status123.ToString() + "\n";
+                Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]ecg量測(O)" + status.ToString() + "\n";
 
                 Ble.is_ecg_open = true;
             }
             else if (type == 3)
             {
                 Ble.bluetoothGatt.SetCharacteristicNotification(Characteristic, true);
-                bool status123 = true;
+                bool status = true;
                 if (descriptor_hr == null)
                 {
                     descriptor_hr = Characteristic.GetDescriptor(UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
                     descriptor_hr.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
-                    status123 = Ble.bluetoothGatt.WriteDescriptor(descriptor_hr);
+                    status = Ble.bluetoothGatt.WriteDescriptor(descriptor_hr);
                 }
                 else
                 {
                     descriptor_hr.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray());
-                    status123 = Ble.bluetoothGatt.WriteDescriptor(descriptor_hr);
+                    status = Ble.bluetoothGatt.WriteDescriptor(descriptor_hr);
                 }
-                Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]健康量測(O)" + status123.ToString() + "\n";
+                Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]健康量測(O)" + status.ToString() + "\n";
             }
             else if (type == 4)
             {
@@ -790,17 +788,17 @@ namespace Plugin.Selbetia.Ble
                 if (descriptor_finger != null)
                 {
                     descriptor_finger.SetValue(BluetoothGattDescriptor.DisableNotificationValue.ToArray());
-                    bool status123 = Ble.bluetoothGatt.WriteDescriptor(descriptor_finger);
-                    Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]紅光(X)" + status123.ToString() + "\n";
+                    bool status = Ble.bluetoothGatt.WriteDescriptor(descriptor_finger);
+                    Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]紅光(X)" + status.ToString() + "\n";
                 }
             }
             else if (type == 2)
             {
-                if (descriptor_rowdata != null)
+                if (descriptor_rawdata != null)
                 {
-                    descriptor_rowdata.SetValue(BluetoothGattDescriptor.DisableNotificationValue.ToArray());
-                    bool status123 = Ble.bluetoothGatt.WriteDescriptor(descriptor_rowdata);
-                    Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]ecg量測(X)" + status123.ToString() + "\n";
+                    descriptor_rawdata.SetValue(BluetoothGattDescriptor.DisableNotificationValue.ToArray());
+                    bool status = Ble.bluetoothGatt.WriteDescriptor(descriptor_rawdata);
+                    Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]ecg量測(X)" + status.ToString() + "\n";
                 }
             }
             else if (type == 3)
@@ -808,8 +806,8 @@ namespace Plugin.Selbetia.Ble
                 if (descriptor_hr != null)
                 {
                     descriptor_hr.SetValue(BluetoothGattDescriptor.DisableNotificationValue.ToArray());
-                    bool status123 = Ble.bluetoothGatt.WriteDescriptor(descriptor_hr);
-                    Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]健康量測(X)" + status123.ToString() + "\n";
+                    bool status = Ble.bluetoothGatt.WriteDescriptor(descriptor_hr);
+                    Ble.log = Ble.log + DateTime.Now.ToString("HH:mm:ss") + " [發送]健康量測(X)" + status.ToString() + "\n";
                 }
             }
             else if (type == 4)
@@ -838,12 +836,12 @@ namespace Plugin.Selbetia.Ble
 
             if (check_finger_type == 1 && check_finger == 0)
             {
-                if (rowdata != null)
+                if (rawdata != null)
                 {
                     Ble.is_ecg_open = true;
                     check_finger++;
-                    await Notify(rowdata, 2);
-                    rowdata_IisNotify = true;
+                    await Notify(rawdata, 2);
+                    rawdata_IisNotify = true;
                 }
             }
             if (check_finger_type == 2 && check_finger == 0)
@@ -931,17 +929,17 @@ namespace Plugin.Selbetia.Ble
                 }
                 else if (EcgPpgMillisecond % sp_rate == 0)
                 {
-                    SelbetiaNotifyEcgPpgEvent.Invoke(EcgPpgMillisecond, Convert.ToInt32(count_i / count), Convert.ToInt32(count_e / count), Convert.ToInt32(count_p / count), data_count);
-                    count_i = 0;
-                    count_e = 0;
-                    count_p = 0;
+                    SelbetiaNotifyEcgPpgEvent.Invoke(EcgPpgMillisecond, Convert.ToInt32(sum_ir / count), Convert.ToInt32(sum_ecg / count), Convert.ToInt32(sum_ppg / count), data_count);
+                    sum_ir = 0;
+                    sum_ecg = 0;
+                    sum_ppg = 0;
                     count = 0;
                 }
                 else
                 {
-                    count_i = count_i + ir;
-                    count_e = count_e + ecg;
-                    count_p = count_p + ppg;
+                    sum_ir = sum_ir + ir;
+                    sum_ecg = sum_ecg + ecg;
+                    sum_ppg = sum_ppg + ppg;
                     count = count + 1;
                 }
             }
@@ -982,10 +980,10 @@ namespace Plugin.Selbetia.Ble
                     {
                         if (HR_li.Count > 0 && HR_li.Count <= 3)
                         {
-                            HR_fi = Convert.ToInt32(HR_li.Sum(x => (Convert.ToInt32(x))) / HR_li.Count);
-                            SPO2_fi = Convert.ToInt32(SPO2_li.Sum(x => (Convert.ToInt32(x))) / SPO2_li.Count);
-                            SYS_fi = Convert.ToInt32(SYS_li.Sum(x => (Convert.ToInt32(x))) / SYS_li.Count);
-                            DIA_fi = Convert.ToInt32(DIA_li.Sum(x => (Convert.ToInt32(x))) / DIA_li.Count);
+                            HR_fi = HR_li.Sum() / HR_li.Count;
+                            SPO2_fi = SPO2_li.Sum() / SPO2_li.Count;
+                            SYS_fi = SYS_li.Sum() / SYS_li.Count;
+                            DIA_fi = DIA_li.Sum() / DIA_li.Count;
                         }
                         else if (HR_li.Count == 0)
                         {
@@ -1045,20 +1043,20 @@ namespace Plugin.Selbetia.Ble
             isinit = false;
             Ble.Pedometer = new List<Data>();
             Ble.IsPedometer = false;
-            Ble.PedometerDevices = null;
+            Ble.PedometerDevice = null;
             Ble.DisconnectDevice();
         }
         public void Dispose()
         {
 
-            Ble.SelbetiaCharacteristic_on = null;
-            if (Ble.SelbetiaCharacteristic.Contains(this))
+            Ble.NotifyingDevice = null;
+            if (Ble.NotifyingDevices.Contains(this))
             {
-                Ble.SelbetiaCharacteristic.Remove(this);
+                Ble.NotifyingDevices.Remove(this);
             }
             Ble.Pedometer = new List<Data>();
             Ble.IsPedometer = false;
-            Ble.PedometerDevices = null;
+            Ble.PedometerDevice = null;
             Ble.DisconnectDevice();
 
             GC.SuppressFinalize(this);
@@ -1070,7 +1068,7 @@ namespace Plugin.Selbetia.Ble
             check_finger_type = 1;
             check_finger = 0;
             Ble.is_ecg_open = true;
-            await StopNotify(rowdata, 2);
+            await StopNotify(rawdata, 2);
             QuickFingerTriggerNotify(false);
             await Task.Delay(1500);
             QuickFingerTriggerNotify(true);

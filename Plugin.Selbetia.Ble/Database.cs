@@ -25,17 +25,15 @@ namespace Plugin.Selbetia.Ble
         }
         /// <returns>The sqlite biodata filelist l.</returns>
         /// <param name="uid">Uid.</param>
-        /// <param name="str">Snumber number.</param>
-        /// <param name="end">Enumber number.</param>
+        /// <param name="limit">Limit number.</param>
+        /// <param name="offset">Offset number.</param>
 
-        public static List<BioDataFileList> GetSqlite_biodata_filelist_l(string uid, int str, int end)
+        public static List<BioDataFileList> GetSqlite_biodata_filelist_l(string uid, int limit, int offset)
         {
             List<BioDataFileList> bioList = new List<BioDataFileList>();
-            string sd = str.ToString("yyyy-MM-dd HH:mm:ss");
-            string ed = end.ToString("yyyy-MM-dd HH:mm:ss");
-            string mm = "SELECT _id,datetime FROM Biodata_db  ORDER BY _id  desc   limit " + str + " Offset " + end;
+            string mm = "SELECT _id,datetime FROM Biodata_db  ORDER BY _id  desc   limit " + limit + " Offset " + offset;
             object[] args = new object[0];
-            if (uid != "") { mm = "SELECT _id,datetime FROM Biodata_db WHERE uid=?  ORDER BY _id  desc   limit " + str + " Offset " + end; args = new object[] { uid }; }
+            if (uid != "") { mm = "SELECT _id,datetime FROM Biodata_db WHERE uid=?  ORDER BY _id  desc   limit " + limit + " Offset " + offset; args = new object[] { uid }; }
             List<Biodata_db> temp = db.Query<Biodata_db>(mm, args);
             foreach (var aa in temp)
             {
@@ -44,14 +42,12 @@ namespace Plugin.Selbetia.Ble
             return bioList;
 
         }
-        public static List<HealthDataFileList> GetSqlite_healthdata_filelist_l(string uid, int str, int end)
+        public static List<HealthDataFileList> GetSqlite_healthdata_filelist_l(string uid, int limit, int offset)
         {
             List<HealthDataFileList> healthList = new List<HealthDataFileList>();
-            string sd = str.ToString("yyyy-MM-dd HH:mm:ss");
-            string ed = end.ToString("yyyy-MM-dd HH:mm:ss");
-            string mm = "SELECT _id,datetime FROM HealthData_db  ORDER BY _id  desc  limit " + str + " Offset " + end;
+            string mm = "SELECT _id,datetime FROM HealthData_db  ORDER BY _id  desc  limit " + limit + " Offset " + offset;
             object[] args = new object[0];
-            if (uid != "") { mm = "SELECT _id,datetime FROM HealthData_db WHERE  uid=?  ORDER BY _id  desc  limit " + str + " Offset " + end; args = new object[] { uid }; }
+            if (uid != "") { mm = "SELECT _id,datetime FROM HealthData_db WHERE  uid=?  ORDER BY _id  desc  limit " + limit + " Offset " + offset; args = new object[] { uid }; }
             List<HealthData_db> temp = db.Query<HealthData_db>(mm, args);
            
             foreach (var aa in temp)

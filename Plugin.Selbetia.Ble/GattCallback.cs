@@ -36,9 +36,9 @@ namespace Plugin.Selbetia.Ble
 
                     Ble.timer_wait_change(false);
                     Ble.allCharacteristic = new List<GattCharacteristicHandler>();
-                    Ble.SelbetiaCharacteristic.Clear();
-                    Ble.SelbetiaCharacteristic = new List<BleDevice>();
-                    Ble.SelbetiaCharacteristic_on = null;
+                    Ble.NotifyingDevices.Clear();
+                    Ble.NotifyingDevices = new List<BleDevice>();
+                    Ble.NotifyingDevice = null;
 
                     this._parent.GattCallback(3); //ON DISCONECT 動作
                     gatt.Close();
@@ -65,9 +65,7 @@ namespace Plugin.Selbetia.Ble
         {
             base.OnServicesDiscovered(gatt, status);
 
-            IEnumerable<BluetoothGattService> abc = gatt.Services;
-
-            Ble.gattServer = gatt.Services;
+            Ble.gattServices = gatt.Services;
         }
         public override void OnCharacteristicRead(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, [GeneratedEnum] GattStatus status)
         {
@@ -75,7 +73,6 @@ namespace Plugin.Selbetia.Ble
             if (status == GattStatus.Success)
             {
                 byte[] data_temp = characteristic.GetValue();
-                string[] info = BitConverter.ToString(data_temp).Split('-');
                 if (Ble.IsPedometer)
                 {
 
@@ -83,23 +80,23 @@ namespace Plugin.Selbetia.Ble
 
                     if (data_temp.Length >= 10)
                     {
-                        int qq = 0;
+                        int quality = 0;
                         string walk_byte = pedometerinfo[8] + pedometerinfo[9];
-                        string Datestr = pedometerinfo[6].ToString() + pedometerinfo[7].ToString();
+                        string index_byte = pedometerinfo[6] + pedometerinfo[7];
 
                         int step = int.Parse(walk_byte, System.Globalization.NumberStyles.HexNumber);
-                        int datestr = int.Parse(Datestr, System.Globalization.NumberStyles.HexNumber);
+                        int index = int.Parse(index_byte, System.Globalization.NumberStyles.HexNumber);
 
-                        DateTime date = DateTime.Now.AddMinutes((-datestr*Ble.run_time_stamp));
+                        DateTime date = DateTime.Now.AddMinutes(-index * Ble.record_interval);
 
                         if (data_temp.Length >= 11)
                         {
-                            qq = data_temp[10];
+                            quality = data_temp[10];
                         }
                         
                         if (pedometerinfo[2] != System.DateTime.Now.ToString("MM") || pedometerinfo[3] != System.DateTime.Now.ToString("dd"))
                         {
-                            Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevices.Peddle_Meter);
+                            Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevice.PedometerCharacteristic);
                         }
                         else if (255 == data_temp[8] && data_temp[9] == 255 && (data_temp[6] == 0 || data_temp[7] == 0))
                         {
@@ -107,18 +104,18 @@ namespace Plugin.Selbetia.Ble
                         }
                         else
                         {
-                            Database.SaveSqlite_walkdata(date, step, qq, walk_byte);
-                            Ble.Check_Sqlite_sleepdata_string = Ble.Check_Sqlite_sleepdata_string + "," + date.ToString("yyyyMMddHHmmss") + qq; ;
-                            Ble.Check_Sqlite_walkdata_string = Ble.Check_Sqlite_walkdata_string +"," + date.ToString("yyyyMMddHHmmss") + walk_byte; ;
-                            Ble.Pedometer.Add(new Data { DateTime=date, Step=step, Quality =qq, Step_byte = walk_byte   }) ;
-                            Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevices.Peddle_Meter);
+                            Database.SaveSqlite_walkdata(date, step, quality, walk_byte);
+                            Ble.Check_Sqlite_sleepdata_string = Ble.Check_Sqlite_sleepdata_string + "," + date.ToString("yyyyMMddHHmmss") + quality;
+                            Ble.Check_Sqlite_walkdata_string = Ble.Check_Sqlite_walkdata_string +"," + date.ToString("yyyyMMddHHmmss") + walk_byte;
+                            Ble.Pedometer.Add(new Data { DateTime=date, Step=step, Quality =quality, Step_byte = walk_byte   }) ;
+                            Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevice.PedometerCharacteristic);
                         }
 
                        
                     }
                     else
                     {
-                        Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevices.Peddle_Meter);
+                        Ble.bluetoothGatt.ReadCharacteristic(Ble.PedometerDevice.PedometerCharacteristic);
                     }
 
                 }
@@ -137,39 +134,38 @@ namespace Plugin.Selbetia.Ble
             {
                 if (handler.Uuid == characteristic.Uuid.ToString()) { handler.Notifycall(characteristic.GetValue()); }
             }
-            if (Ble.SelbetiaCharacteristic_on !=null)
+            if (Ble.NotifyingDevice !=null)
             {
-                if (Ble.SelbetiaCharacteristic_on.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f5") {
+                if (Ble.NotifyingDevice.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f5") {
 
                     byte[] data = characteristic.GetValue();
-                    Ble.SelbetiaCharacteristic_on.QuickFingerTriggerEvent_f(data);
+                    Ble.NotifyingDevice.QuickFingerTriggerEvent_f(data);
                 }
-                if (Ble.SelbetiaCharacteristic_on.Id == gatt.Device.Address && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f3")//raw data
+                if (Ble.NotifyingDevice.Id == gatt.Device.Address && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f3")//raw data
                 {
-                    DateTime old1 = DateTime.Now;
-                  TimeSpan d=  old1.Subtract(old);
-                    Ble.countaa++;
-                    Ble.countbb += d.Milliseconds;
-                    if (Ble.countbb >= 1000)
+                    TimeSpan d = DateTime.Now.Subtract(old);
+                    Ble.raw_data_count++;
+                    Ble.raw_data_ms += d.Milliseconds;
+                    if (Ble.raw_data_ms >= 1000)
                     {
-                        Ble.countbb = 0;
-                        Ble.countaa = 0;
+                        Ble.raw_data_ms = 0;
+                        Ble.raw_data_count = 0;
                     }
                     old = DateTime.Now;
                     byte[] data = characteristic.GetValue();
-                    Ble.SelbetiaCharacteristic_on.QuickRawDataEvent_f(data);
+                    Ble.NotifyingDevice.QuickRawDataEvent_f(data);
 
                 }
-                if (Ble.SelbetiaCharacteristic_on.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f1")//HRSPO2BP
+                if (Ble.NotifyingDevice.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34f1")//HRSPO2BP
                 {
                     byte[] data = characteristic.GetValue();
-                    Ble.SelbetiaCharacteristic_on.QuickHRSPO2BPEvent_f(data);
+                    Ble.NotifyingDevice.QuickHRSPO2BPEvent_f(data);
                 }
 
-                if (Ble.SelbetiaCharacteristic_on.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34ff")//quickconfig
+                if (Ble.NotifyingDevice.Id == gatt.Device.Address  && characteristic.Uuid.ToString() == "00000000-0000-1000-8000-00805f9b34ff")//quickconfig
                 {
                    byte[]  data = characteristic.GetValue();
-                    Ble.SelbetiaCharacteristic_on.QuickConfigEvent_f(data);
+                    Ble.NotifyingDevice.QuickConfigEvent_f(data);
                 }
             }
         }

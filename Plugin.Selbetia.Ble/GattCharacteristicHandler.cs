@@ -19,7 +19,7 @@ namespace Plugin.Selbetia.Ble
         public delegate void printString(string s);
 
         private BluetoothGattDescriptor descriptor;
-        protected BluetoothGattCharacteristic this_cha;
+        protected BluetoothGattCharacteristic characteristic;
         public GattCharacteristicHandler(string uuid)
         {
             IisNotify = false;
@@ -29,7 +29,7 @@ namespace Plugin.Selbetia.Ble
 
         public bool CanRead()
         {
-            if ((this_cha.Properties & GattProperty.Read) == (GattProperty)0)
+            if ((characteristic.Properties & GattProperty.Read) == 0)
             {
                 return false;
             }
@@ -38,7 +38,7 @@ namespace Plugin.Selbetia.Ble
 
         public bool CanWrite()
         {
-            if ((this_cha.Properties & GattProperty.Write) == (GattProperty)0)
+            if ((characteristic.Properties & GattProperty.Write) == 0)
             {
                 return false;
             }
@@ -47,7 +47,7 @@ namespace Plugin.Selbetia.Ble
 
         public bool CanNotify()
         {
-            if ((this_cha.Properties & GattProperty.Notify) == (GattProperty)0)
+            if ((characteristic.Properties & GattProperty.Notify) == 0)
             {
                 return false;
             }
@@ -56,13 +56,13 @@ namespace Plugin.Selbetia.Ble
 
         private void Find()
         {
-            foreach (BluetoothGattService bluetoothGattService in Ble.gattServer)
+            foreach (BluetoothGattService bluetoothGattService in Ble.gattServices)
             {
                 foreach (BluetoothGattCharacteristic bluetoothGattCharacteristic in bluetoothGattService.Characteristics)
                 {
                     if (bluetoothGattCharacteristic.Uuid.ToString() == this.IUuid)
                     {
-                        this.this_cha = bluetoothGattCharacteristic;
+                        this.characteristic = bluetoothGattCharacteristic;
                     }
                 }
             }
@@ -73,21 +73,21 @@ namespace Plugin.Selbetia.Ble
         {
             if (descriptor != null) { this.StopNotify(); }
             IisNotify = false;
-            this_cha = null;
+            characteristic = null;
             GC.SuppressFinalize(this);
         }
 
         public async Task<byte[]> ReadCallBack()
         {
-                if (this_cha == null)
+                if (characteristic == null)
                 {
                     Find();
                 }
 
-                if (this_cha != null)
+                if (characteristic != null)
                 {
                 Ble.data = null;
-                    return await Ble.Read(this_cha);
+                    return await Ble.Read(characteristic);
                 }
                 return null;
         }
@@ -95,33 +95,33 @@ namespace Plugin.Selbetia.Ble
 
         public void Write(byte[] bytes)
         {
-            if (this_cha == null)
+            if (characteristic == null)
             {
                 Find();
             }
 
-            if (this_cha != null)
+            if (characteristic != null)
             {
-                this_cha.SetValue(bytes);
-                Ble.bluetoothGatt.WriteCharacteristic(this_cha);
+                characteristic.SetValue(bytes);
+                Ble.bluetoothGatt.WriteCharacteristic(characteristic);
             }
 
         }
 
         public void Notify()
         {
-            if (this_cha == null)
+            if (characteristic == null)
             {
                 Find();
             }
-            if (this_cha != null)
+            if (characteristic != null)
             {
-                Ble.bluetoothGatt.SetCharacteristicNotification(this_cha, true);
+                Ble.bluetoothGatt.SetCharacteristicNotification(characteristic, true);
                 if (descriptor == null)
                 {
                     IisNotify = true;
                     Ble.allCharacteristic.Add(this);
-                    this.descriptor = this_cha.GetDescriptor(UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
+                    this.descriptor = characteristic.GetDescriptor(UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
                     this.descriptor.SetValue(BluetoothGattDescriptor.EnableNotificationValue.ToArray<byte>());
                     Ble.bluetoothGatt.WriteDescriptor(this.descriptor);
                 }
@@ -137,7 +137,7 @@ namespace Plugin.Selbetia.Ble
                     Ble.allCharacteristic.Remove(this);
                 }
                 IisNotify = false;
-                this.descriptor = this_cha.GetDescriptor(UUID.FromString(
+                this.descriptor = characteristic.GetDescriptor(UUID.FromString(
                     "00002902-0000-1000-8000-00805f9b34fb"));
                 this.descriptor.SetValue(BluetoothGattDescriptor.DisableNotificationValue.ToArray<byte>());
                 Ble.bluetoothGatt.WriteDescriptor(this.descriptor);

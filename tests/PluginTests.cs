@@ -40,7 +40,7 @@ namespace Cardiolink.Tests
             var d = await ble.GetKnownDevices(CG, 10);
             ble.StopScanningForDevices();
             d.ConnectToDevice();
-            await Until(() => ble.AdapterConnectStatus == AdapterConnectStatus.Connected && Ble.gattServer != null);
+            await Until(() => ble.AdapterConnectStatus == AdapterConnectStatus.Connected && Ble.gattServices != null);
             // Ble.timer may read the clock before the services are found, leaving BleDevice uninitialised until its next call.
             if (((BleDevice)d).RealTimeClockCharacteristic == null) { await d.SelbetiaReadRealTimeClock(); }
             ((BleDevice)d).QuickInit();
