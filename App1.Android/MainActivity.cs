@@ -75,10 +75,10 @@ namespace App1.Droid
             bool isEnabled = locationManager.IsProviderEnabled(LocationManager.GpsProvider);
             if (!isEnabled)
             {
-                Android.Content.Context xct = global::Xamarin.Forms.Forms.Context;
+                Android.Content.Context context = global::Xamarin.Forms.Forms.Context;
                 var gpsOptionsIntent = new Android.Content.Intent(
                         Android.Provider.Settings.ActionLocationSourceSettings);
-                xct.StartActivity(gpsOptionsIntent);
+                context.StartActivity(gpsOptionsIntent);
             }
         }
 

@@ -16,8 +16,8 @@ namespace App1
 
     {
         public int first;
-        private bool set = true;
-        private bool str = true;
+        private bool can_choose = true;
+        private bool can_start = true;
         private bool info = true;
         private bool t1 = true;
         private bool t2 = true;
@@ -86,7 +86,7 @@ namespace App1
                 return true;
             });
 
-            if (api.Data.CheckSendBox("time_select") != "error")
+            if (api.Data.GetProperty("time_select") != "error")
             {
                 if(Application.Current.Properties["time_select"].ToString()== "120")
                 {
@@ -170,7 +170,7 @@ namespace App1
         }
         private void ck(object sender, EventArgs e)
         {
-            if (!set)
+            if (!can_choose)
             {
                 return;
             }
@@ -182,7 +182,7 @@ namespace App1
         }
         private async void str_btn_click(object sender, EventArgs e)
         {
-            if (str && str_btn.Opacity == 1)
+            if (can_start && str_btn.Opacity == 1)
             {
                 check_ecg_open_new++;
                 if (now_open_type == 0)
@@ -252,16 +252,16 @@ namespace App1
         {
             if (type == -1)
             {
-                set = false;
-                str = false;
+                can_choose = false;
+                can_start = false;
                 connected_txt.Text = "請開啟設備藍芽";
                 button_open();
             }
 
             if (type == 0)
             {
-                set = true;
-                str = true;
+                can_choose = true;
+                can_start = true;
                 button_open();
                 connected_txt.Text = "未連接";
                 connected_txt.TextColor = Color.FromRgb(255, 96, 96);
@@ -273,8 +273,8 @@ namespace App1
                 {
                     if (api.Bluetooth.ConnectDevices.CanConnect)
                     {
-                        set = true;
-                        str = false;
+                        can_choose = true;
+                        can_start = false;
                         button_open();
                         connected_txt.Text = api.Bluetooth.ConnectDevices.Name + "配對中";
                         connected_txt.TextColor = Color.FromRgb(255, 96, 96);
@@ -284,8 +284,8 @@ namespace App1
             }
             if (type == 2)
             {
-                set = true;
-                str = true;
+                can_choose = true;
+                can_start = true;
                 button_open();
                 connected_txt.Text = api.Bluetooth.ConnectDevices.Name + "配對成功";
                 connected_txt.TextColor = Color.FromRgb(114, 149, 255);
@@ -396,8 +396,8 @@ namespace App1
                             first_connect = 1;
                             api.Bluetooth.isConnectLoop = true;
                             api.Bluetooth.ConnectDevices = api.Bluetooth.ScanDevices[k];
-                            set = true;
-                            str = false;
+                            can_choose = true;
+                            can_start = false;
                             button_open();
                             connected_txt.Text = api.Bluetooth.ConnectDevices.Name + "配對中";
                             connected_txt.TextColor = Color.FromRgb(255, 96, 96);
@@ -481,7 +481,7 @@ namespace App1
         }
         private void button_open()
         {
-            if (str)
+            if (can_start)
             {
                 str_btn.Opacity = 1;
             }
@@ -521,7 +521,7 @@ namespace App1
         private async void start_ppg()
         {
             connected_txt.Text = "開始ECG量測";
-            set = false;
+            can_choose = false;
             button_open();
             MessagingCenter.Send("keep_screen_on", "call");
             _points_ecg2 = new SKPoint[1];
@@ -539,7 +539,7 @@ namespace App1
 
 
             TimerAll = 120;
-            if (api.Data.CheckSendBox("time_select") != "error")
+            if (api.Data.GetProperty("time_select") != "error")
             {
                 if (Application.Current.Properties["time_select"].ToString() == "120")
                 {
@@ -557,11 +557,11 @@ namespace App1
 
             api.Bluetooth.ConnectDevices.SelbetiaNotifyEcgPpgEvent -= ConnectDevices_SelbetiaNotifyEcgPpgEvent;
             api.Bluetooth.ConnectDevices.SelbetiaNotifyEcgPpgEvent += ConnectDevices_SelbetiaNotifyEcgPpgEvent;
-            var temp = await api.Bluetooth.ConnectDevices.SelbetiaNotifyEcgPpg(true, SampleRateDraw.Ecg_Ppg_400Hz, false);
+            var started = await api.Bluetooth.ConnectDevices.SelbetiaNotifyEcgPpg(true, SampleRateDraw.Ecg_Ppg_400Hz, false);
 
 
             var check_ecg_open = check_ecg_open_new;
-            if (temp == false)
+            if (started == false)
             {
                 connected_txt.Text = "未偵測到手指，取消量測，請重新連接手環";
                 stop();
@@ -617,7 +617,7 @@ namespace App1
             TimerAll = 300;
             await Task.Delay(2000);
 
-            set = false;
+            can_choose = false;
             button_open();
 
             now_open_type = 1;
@@ -627,7 +627,7 @@ namespace App1
             
             int hb = 4;
             ppg_time = hb;
-            if (api.Data.CheckSendBox("time_select") != "error")
+            if (api.Data.GetProperty("time_select") != "error")
             {
                 if (Application.Current.Properties["time_select"].ToString() == "10")
                 {
@@ -637,10 +637,10 @@ namespace App1
                 if (Application.Current.Properties["time_select"].ToString() == "30") { ppg_time = hb = 7; }
             }
             health_time = Convert.ToInt32((100 - percent) / ppg_time);
-            var temp = await api.Bluetooth.ConnectDevices.SelbetiaNotifyHealth(true, false, false, hb);
+            var started = await api.Bluetooth.ConnectDevices.SelbetiaNotifyHealth(true, false, false, hb);
             var check_ecg_open = check_ecg_open_new;
 
-            if (temp == false)
+            if (started == false)
             {
                 connected_txt.Text = "未偵測到手指，取消量測，請重新連接手環";
                 stop();
@@ -689,7 +689,7 @@ namespace App1
         private async void stop()
         {
             MessagingCenter.Send("keep_screen_off", "call");
-            set = true;
+            can_choose = true;
             button_open();
             if (now_open_type != 0)
             {
@@ -764,7 +764,7 @@ namespace App1
 
         }
 
-        private void draw_data_arr_ir(int[] ir ,int[] Ecg, int[] Ppg, bool Millisecond)
+        private void draw_data_arr_ir(int[] ir ,int[] Ecg, int[] Ppg, bool rescale)
         {
             try
             {
@@ -776,7 +776,7 @@ namespace App1
 
                 ymax_ecg = Math.Max(ymax_ecg, (Ecg[Ecg.Length - 1] / 100d));
                 ymin_ecg = Math.Min(ymin_ecg, (Ecg[Ecg.Length - 1] / 100d));
-                if (Millisecond == true)
+                if (rescale == true)
                 {
                     ymax_ecg = double.MinValue;
                     ymin_ecg = double.MaxValue;
@@ -842,46 +842,43 @@ namespace App1
                 {
                     check_ecg_open_new++;
                     connected_txt.Text = "ECG量測中";
-                    int c1 = 0, isfirst = 0;
+                    int drawn = 0, elapsed = 0;
                     ecg_l = new int[150000];
                     ppg_l = new int[150000];
                     ir_l = new int[150000];
-                    int count_change_b = 6;
+                    int per_tick = 6;
                     Device.StartTimer(TimeSpan.FromMilliseconds(30), () =>
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
-                            isfirst += 30;
+                            elapsed += 30;
 
-                            if (isfirst >= 1000)
+                            if (elapsed >= 1000)
                             {
-                                var infomat = new List<int>();
-                                var infomat2 = new List<int>();
-                                var infomat3 = new List<int>();
-                                bool imb = false;
+                                var ecg_part = new List<int>();
+                                var ppg_part = new List<int>();
+                                var ir_part = new List<int>();
+                                bool rescale = false;
 
-                                int dec = 0;
+                                int taken = 0;
                                     
-                                for (int datai = c1; datai < ecg_l.Length; datai++)
+                                for (int datai = drawn; datai < ecg_l.Length; datai++)
                                 {
-                                    dec++;
-                                        if (dec > count_change_b) { break; }
+                                    taken++;
+                                        if (taken > per_tick) { break; }
                                         if (ecg_l[datai] == 0) { break; }
-                                        if (c1++ % 200 == 0)
+                                        if (drawn++ % 200 == 0)
                                         {
-                                            imb = true;
+                                            rescale = true;
                                         }
-                                        infomat.Add(ecg_l[datai]);
-                                        infomat2.Add(ppg_l[datai]);
-                                        infomat3.Add(ir_l[datai]);
+                                        ecg_part.Add(ecg_l[datai]);
+                                        ppg_part.Add(ppg_l[datai]);
+                                        ir_part.Add(ir_l[datai]);
                                     }
 
-                                    int[] tempdata = infomat.ToArray();
-                                    int[] tempdata2 = infomat2.ToArray();
-                                    int[] tempdata3 = infomat3.ToArray();
-                                    if (tempdata.Length < 1) { return; }
-                                    draw_data_arr_ir(tempdata3, tempdata, tempdata2, imb);
-                                    imb = false;
+                                    if (ecg_part.Count < 1) { return; }
+                                    draw_data_arr_ir(ir_part.ToArray(), ecg_part.ToArray(), ppg_part.ToArray(), rescale);
+                                    rescale = false;
 
 
 
@@ -933,7 +930,7 @@ namespace App1
                                 stop();
 
                                 connected_txt.Text = "量測完成";
-                                if (api.Data.CheckSendBox("last_device_name") == "error")
+                                if (api.Data.GetProperty("last_device_name") == "error")
                                 {
                                     connected_txt.Text = "量測完成，請選擇連接設備";
                                 }
@@ -1040,7 +1037,7 @@ namespace App1
                 Maximum = point.Count / 100d,
                 ShowMinorGridLines = false
             };
-            numericalaxis.ZoomFactor = Convert.ToDouble(4 / (numericalaxis.Maximum));
+            numericalaxis.ZoomFactor = 4 / numericalaxis.Maximum;
             numericalaxis.ZoomPosition = 1 - numericalaxis.ZoomFactor;
             chart.Scroll += (object sender, ChartScrollEventArgs e) =>
             {
@@ -1111,18 +1108,18 @@ namespace App1
                     {
                         if (ecgList.Count > 0)
                         {
-                            var ppgmat = ecgList.ToArray();
+                            var ecg = ecgList.ToArray();
                             ecgList.Clear();
 
                             com.Phone_DataTool dt = new com.Phone_DataTool();
-                            if (dt.RunCalculate(ppgmat, 200, "R") != com.Phone_DataTool.eRanStatus.Fail_NotMeetPRStandard)
+                            if (dt.RunCalculate(ecg, 200, "R") != com.Phone_DataTool.eRanStatus.Fail_NotMeetPRStandard)
                             {
-                                var asb = dt.GetSmooth_ECG();
-                                if (asb.Length != 0)
+                                var smooth = dt.GetSmooth_ECG();
+                                if (smooth.Length != 0)
                                 {
-                                    for (int i = 0; i < asb.Length; i++)
+                                    for (int i = 0; i < smooth.Length; i++)
                                     {
-                                        point_add.Add(asb[i]);
+                                        point_add.Add(smooth[i]);
                                     }
                                     
                                     if (type == 1)
@@ -1170,13 +1167,13 @@ namespace App1
                            avgs = 0;
                     List<ChartData> items = new List<ChartData>(pt.Where(p => p.X >= xaxis.Maximum * xaxis.ZoomPosition
                             && p.X <= xaxis.Maximum * (xaxis.ZoomPosition + xaxis.ZoomFactor)));
-                    for (int i = 0; i < items.Count<ChartData>(); i++)
+                    for (int i = 0; i < items.Count; i++)
                     {
                         mins = Math.Min(mins, items[i].Y);
                         maxs = Math.Max(maxs, items[i].Y);
                         avgs = avgs + items[i].Y;
                     }
-                    avgs /= items.Count();
+                    avgs /= items.Count;
 
                     yaxis.Maximum = avgs + 35;
                     yaxis.Minimum = avgs - 35;

@@ -21,9 +21,9 @@ namespace App1
 
             api.Bluetooth.ScanDevices.Clear();
             api.Bluetooth.ScanDevices = new List<Plugin.Selbetia.Ble.Abstractions.IDev>();
-            if (api.Data.CheckSendBox("ble_device_connect") != "error")
+            if (api.Data.GetProperty("ble_device_connect") != "error")
             {
-                if (api.Data.CheckSendBox("ble_device_connect_name") != "error")
+                if (api.Data.GetProperty("ble_device_connect_name") != "error")
                 {
 
                 }
@@ -185,15 +185,15 @@ namespace App1
                     {
                         dev[n].sta_img.Source = "Bind_uncheckbox.png";
                     }
-                    string sour = "";
+                    string file = "";
                     if (check_box.Source is Xamarin.Forms.FileImageSource)
                     {
 
 
-                        sour = ((Xamarin.Forms.FileImageSource)check_box.Source).File;
+                        file = ((Xamarin.Forms.FileImageSource)check_box.Source).File;
                     }
 
-                    if (sour == "Bind_uncheckbox.png")
+                    if (file == "Bind_uncheckbox.png")
                     {
                         check_box.Source = "Bind_checkbox.png";
                     }
@@ -232,10 +232,10 @@ namespace App1
             {
                 if (dev[n].sta_img.Source is Xamarin.Forms.FileImageSource)
                 {
-                    string a = ((Xamarin.Forms.FileImageSource)dev[n].sta_img.Source).File;
-                    if (a == "Bind_checkbox.png")
+                    string file = ((Xamarin.Forms.FileImageSource)dev[n].sta_img.Source).File;
+                    if (file == "Bind_checkbox.png")
                     {
-                        if (api.Data.CheckSendBox("ble_device_connect_name") != "error")
+                        if (api.Data.GetProperty("ble_device_connect_name") != "error")
                         {
                             if (Xamarin.Forms.Application.Current.Properties["ble_device_connect"].ToString() != dev[n].sta_uid)
                             {

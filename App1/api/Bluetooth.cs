@@ -10,7 +10,7 @@ namespace App1.api
     public static class Bluetooth
     {
         public static bool is_ble_reconnect = false;
-        public static bool change_type_for_android = true;
+        public static bool scan_started = true;
         public static IBle bluetooth = null;
         public static List<IDev> ScanDevices = new List<IDev>();
         public static IDev ConnectDevices = null;
@@ -54,15 +54,15 @@ namespace App1.api
                     {
                         if (isSearchLoop)
                         {
-                            if (change_type_for_android)
+                            if (scan_started)
                             {
                                 StopSearchDevice();
-                                change_type_for_android = false;
+                                scan_started = false;
                             }
                             else
                             {
                                 StartSearchDevice();
-                                change_type_for_android = true;
+                                scan_started = true;
                             }
                         }
 

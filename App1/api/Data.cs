@@ -9,7 +9,7 @@ namespace App1.api
         public static bool InApp = true;
         public static int connect_check = 0;
 
-        public static string CheckSendBox(string name)
+        public static string GetProperty(string name)
         {
             if (Application.Current.Properties.ContainsKey(name))
             {
