@@ -31,10 +31,10 @@ namespace Plugin.Selbetia.Ble
         public static List<BioDataFileList> GetSqlite_biodata_filelist_l(string uid, int limit, int offset)
         {
             List<BioDataFileList> bioList = new List<BioDataFileList>();
-            string mm = "SELECT _id,datetime FROM Biodata_db  ORDER BY _id  desc   limit " + limit + " Offset " + offset;
+            string sql = "SELECT _id,datetime FROM Biodata_db  ORDER BY _id  desc   limit " + limit + " Offset " + offset;
             object[] args = new object[0];
-            if (uid != "") { mm = "SELECT _id,datetime FROM Biodata_db WHERE uid=?  ORDER BY _id  desc   limit " + limit + " Offset " + offset; args = new object[] { uid }; }
-            List<Biodata_db> temp = db.Query<Biodata_db>(mm, args);
+            if (uid != "") { sql = "SELECT _id,datetime FROM Biodata_db WHERE uid=?  ORDER BY _id  desc   limit " + limit + " Offset " + offset; args = new object[] { uid }; }
+            List<Biodata_db> temp = db.Query<Biodata_db>(sql, args);
             foreach (var aa in temp)
             {
                 bioList.Add(new BioDataFileList { FileId = aa.Id, FileCreateDate = aa.datetime });
@@ -45,10 +45,10 @@ namespace Plugin.Selbetia.Ble
         public static List<HealthDataFileList> GetSqlite_healthdata_filelist_l(string uid, int limit, int offset)
         {
             List<HealthDataFileList> healthList = new List<HealthDataFileList>();
-            string mm = "SELECT _id,datetime FROM HealthData_db  ORDER BY _id  desc  limit " + limit + " Offset " + offset;
+            string sql = "SELECT _id,datetime FROM HealthData_db  ORDER BY _id  desc  limit " + limit + " Offset " + offset;
             object[] args = new object[0];
-            if (uid != "") { mm = "SELECT _id,datetime FROM HealthData_db WHERE  uid=?  ORDER BY _id  desc  limit " + limit + " Offset " + offset; args = new object[] { uid }; }
-            List<HealthData_db> temp = db.Query<HealthData_db>(mm, args);
+            if (uid != "") { sql = "SELECT _id,datetime FROM HealthData_db WHERE  uid=?  ORDER BY _id  desc  limit " + limit + " Offset " + offset; args = new object[] { uid }; }
+            List<HealthData_db> temp = db.Query<HealthData_db>(sql, args);
            
             foreach (var aa in temp)
             {
@@ -65,10 +65,10 @@ namespace Plugin.Selbetia.Ble
             List<BioDataFileList> bioList = new List<BioDataFileList>();
             string sd = str.ToString("yyyy-MM-dd HH:mm:ss");
             string ed = end.ToString("yyyy-MM-dd HH:mm:ss");
-            string mm = "SELECT _id,datetime FROM Biodata_db WHERE sql_datetime BETWEEN '" + sd + "' AND '" + ed + "'  ORDER BY datetime";
+            string sql = "SELECT _id,datetime FROM Biodata_db WHERE sql_datetime BETWEEN '" + sd + "' AND '" + ed + "'  ORDER BY datetime";
             object[] args = new object[0];
-            if (uid != "") { mm = "SELECT _id,datetime FROM Biodata_db WHERE uid=? and sql_datetime BETWEEN '" + sd + "' AND '" + ed + "'  ORDER BY datetime"; args = new object[] { uid }; }
-            List<Biodata_db> temp = db.Query<Biodata_db>(mm, args);
+            if (uid != "") { sql = "SELECT _id,datetime FROM Biodata_db WHERE uid=? and sql_datetime BETWEEN '" + sd + "' AND '" + ed + "'  ORDER BY datetime"; args = new object[] { uid }; }
+            List<Biodata_db> temp = db.Query<Biodata_db>(sql, args);
             foreach (var aa in temp)
             {
                 bioList.Add(new BioDataFileList { FileId = aa.Id, FileCreateDate = aa.datetime });
@@ -81,10 +81,10 @@ namespace Plugin.Selbetia.Ble
             List<HealthDataFileList> healthList = new List<HealthDataFileList>();
             string sd = str.ToString("yyyy-MM-dd HH:mm:ss");
             string ed = end.ToString("yyyy-MM-dd HH:mm:ss");
-            string mm = "SELECT _id,datetime FROM HealthData_db WHERE sql_datetime BETWEEN '" + sd + "' AND '" + ed + "'  ORDER BY datetime";
+            string sql = "SELECT _id,datetime FROM HealthData_db WHERE sql_datetime BETWEEN '" + sd + "' AND '" + ed + "'  ORDER BY datetime";
             object[] args = new object[0];
-            if (uid != "") { mm = "SELECT _id,datetime FROM HealthData_db WHERE  uid=? and sql_datetime BETWEEN '" + sd + "' AND '" + ed + "'  ORDER BY datetime"; args = new object[] { uid }; }
-            List<HealthData_db> temp = db.Query<HealthData_db>(mm, args);
+            if (uid != "") { sql = "SELECT _id,datetime FROM HealthData_db WHERE  uid=? and sql_datetime BETWEEN '" + sd + "' AND '" + ed + "'  ORDER BY datetime"; args = new object[] { uid }; }
+            List<HealthData_db> temp = db.Query<HealthData_db>(sql, args);
             foreach (var aa in temp)
             {
                 healthList.Add(new HealthDataFileList { FileId = aa.Id, FileCreateDate = aa.datetime });
@@ -97,20 +97,20 @@ namespace Plugin.Selbetia.Ble
         {
             string d1 = d.ToString("yyyy-MM-dd HH:mm:ss");
 
-            string mm = "SELECT * FROM Walklist_db WHERE  sql_datetime < '" + d1 + "' ";
-            List<Walklist_db> b = db.Query<Walklist_db>(mm);
+            string sql = "SELECT * FROM Walklist_db WHERE  sql_datetime < '" + d1 + "' ";
+            List<Walklist_db> b = db.Query<Walklist_db>(sql);
             foreach (Walklist_db aa in b)
             {
                 db.Delete(aa);
             }
-            mm = "SELECT _id,datetime FROM Biodata_db  WHERE  sql_datetime < '" + d1 + "' ";
-            List<Biodata_db> c = db.Query<Biodata_db>(mm);
+            sql = "SELECT _id,datetime FROM Biodata_db  WHERE  sql_datetime < '" + d1 + "' ";
+            List<Biodata_db> c = db.Query<Biodata_db>(sql);
             foreach (Biodata_db aa in c)
             {
                 db.Delete(aa);
             }
-            mm = "SELECT _id,datetime FROM HealthData_db WHERE  sql_datetime < '" + d1 + "' ";
-            List<HealthData_db> temp = db.Query<HealthData_db>(mm);
+            sql = "SELECT _id,datetime FROM HealthData_db WHERE  sql_datetime < '" + d1 + "' ";
+            List<HealthData_db> temp = db.Query<HealthData_db>(sql);
            
             foreach (var aa in temp)
             {
@@ -125,8 +125,8 @@ namespace Plugin.Selbetia.Ble
 
         public static BioData GetSqlite_biodata(int id)
         {
-            string mm = "SELECT * FROM Biodata_db WHERE _id=" + id;
-            List<Biodata_db> temp = db.Query<Biodata_db>(mm);
+            string sql = "SELECT * FROM Biodata_db WHERE _id=" + id;
+            List<Biodata_db> temp = db.Query<Biodata_db>(sql);
            
             BioData j = new BioData();
             foreach (var aa in temp)
@@ -167,8 +167,8 @@ namespace Plugin.Selbetia.Ble
 
         public static BioData_byte GetSqlite_biodata_byte(int id)
         {
-            string mm = "SELECT * FROM Biodata_db WHERE _id=" + id;
-            List<Biodata_db> temp = db.Query<Biodata_db>(mm);
+            string sql = "SELECT * FROM Biodata_db WHERE _id=" + id;
+            List<Biodata_db> temp = db.Query<Biodata_db>(sql);
             BioData_byte j = new BioData_byte();
             foreach (var aa in temp)
             {
@@ -190,8 +190,8 @@ namespace Plugin.Selbetia.Ble
         public static HealthData GetSqlite_healthdata(int id)
         {
 
-            string mm = "SELECT * FROM HealthData_db  where _id=" + id;
-            List<HealthData_db> temp = db.Query<HealthData_db>(mm);
+            string sql = "SELECT * FROM HealthData_db  where _id=" + id;
+            List<HealthData_db> temp = db.Query<HealthData_db>(sql);
             
             HealthData j = new HealthData();
             foreach (var aa in temp)
@@ -213,10 +213,10 @@ namespace Plugin.Selbetia.Ble
             List<WalkData> a = new List<WalkData>();
             string ss = str.ToString("yyyy-MM-dd HH:mm:ss");
             string ee = end.ToString("yyyy-MM-dd HH:mm:ss");
-            string mm = "SELECT * FROM Walklist_db WHERE Walk_string!='null' and  sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime";
+            string sql = "SELECT * FROM Walklist_db WHERE Walk_string!='null' and  sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime";
             object[] args = new object[0];
-            if (uid != "") { mm = "SELECT * FROM Walklist_db WHERE uid = ? and Walk_string!='null' and  sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime"; args = new object[] { uid }; }
-            List<Walklist_db> temp = db.Query<Walklist_db>(mm, args);
+            if (uid != "") { sql = "SELECT * FROM Walklist_db WHERE uid = ? and Walk_string!='null' and  sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime"; args = new object[] { uid }; }
+            List<Walklist_db> temp = db.Query<Walklist_db>(sql, args);
 
             foreach (var aa in temp)
             {
@@ -229,10 +229,10 @@ namespace Plugin.Selbetia.Ble
             List<SleepData> a = new List<SleepData>();
             string ss = str.ToString("yyyy-MM-dd HH:mm:ss");
             string ee = end.ToString("yyyy-MM-dd HH:mm:ss");
-            string mm = "SELECT * FROM Walklist_db WHERE Sleep_string!='null'  and sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime";
+            string sql = "SELECT * FROM Walklist_db WHERE Sleep_string!='null'  and sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime";
             object[] args = new object[0];
-            if (uid != "") { mm = "SELECT * FROM Walklist_db WHERE uid = ? and  Sleep_string!='null'  and sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime"; args = new object[] { uid }; }
-            List<Walklist_db> temp = db.Query<Walklist_db>(mm, args);
+            if (uid != "") { sql = "SELECT * FROM Walklist_db WHERE uid = ? and  Sleep_string!='null'  and sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime"; args = new object[] { uid }; }
+            List<Walklist_db> temp = db.Query<Walklist_db>(sql, args);
             
             foreach (var aa in temp)
             {
@@ -247,10 +247,10 @@ namespace Plugin.Selbetia.Ble
         {
             string ss = start.ToString("yyyy-MM-dd HH:mm:ss");
             string ee = end.ToString("yyyy-MM-dd HH:mm:ss");
-            string mm = "SELECT * FROM Walklist_db WHERE Sleep_string!='null'  and sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime";
+            string sql = "SELECT * FROM Walklist_db WHERE Sleep_string!='null'  and sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime";
             object[] args = new object[0];
-            if (uid != "") { mm = "SELECT * FROM Walklist_db WHERE uid = ? and  Sleep_string!='null'  and sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime"; args = new object[] { uid }; }
-            List<Walklist_db> temp = db.Query<Walklist_db>(mm, args);
+            if (uid != "") { sql = "SELECT * FROM Walklist_db WHERE uid = ? and  Sleep_string!='null'  and sql_datetime BETWEEN '" + ss + "' AND '" + ee + "'  ORDER BY sql_datetime"; args = new object[] { uid }; }
+            List<Walklist_db> temp = db.Query<Walklist_db>(sql, args);
             List<Data> ds = new List<Data>();
             foreach (var aa in temp)
             {
