@@ -660,6 +660,7 @@ namespace App1
             if (check_ecg_open_new == check_ecg_open)
             {
                 api.Bluetooth.ConnectDevices.ReopenHealth();
+                await Task.Delay(30000);
             }
             else
             {
@@ -899,7 +900,7 @@ namespace App1
                     ppg_l[ecgCount2] = Ppg;
                     ir_l[ecgCount2] = ir;
                     ecgCount2++;
-                    ecgList.Add(Ecg);
+                    lock (ecgList) { ecgList.Add(Ecg); }
                     if (ecgList.Count >= 4000 && ecg_filter_count == 0 && TimerAll > 10)
                     {
 
@@ -1108,8 +1109,8 @@ namespace App1
                     {
                         if (ecgList.Count > 0)
                         {
-                            var ecg = ecgList.ToArray();
-                            ecgList.Clear();
+                            double[] ecg;
+                            lock (ecgList) { ecg = ecgList.ToArray(); ecgList.Clear(); }
 
                             com.Phone_DataTool dt = new com.Phone_DataTool();
                             if (dt.RunCalculate(ecg, 200, "R") != com.Phone_DataTool.eRanStatus.Fail_NotMeetPRStandard)
