@@ -191,7 +191,7 @@ namespace Plugin.Selbetia.Ble
             }
             catch (Exception ec)
             {
-
+                return new List<Data>();
             }
             return Ble.Pedometer;
         }
@@ -246,8 +246,8 @@ namespace Plugin.Selbetia.Ble
                 if (RealTimeClockCharacteristic == null)
                 {
                     await Task.Delay(500);
-                    QuickInit();
                     isinit = false;
+                    QuickInit();
                 }
 
                 if (RealTimeClockCharacteristic != null)
@@ -278,8 +278,8 @@ namespace Plugin.Selbetia.Ble
                 if (characteristic == null)
                 {
                     await Task.Delay(500);
-                    QuickInit();
                     isinit = false;
+                    QuickInit();
                 }
 
 
@@ -337,6 +337,7 @@ namespace Plugin.Selbetia.Ble
                 {
                     return "";
                 }
+                QuickInit();
                 Write(version);
                 await Task.Delay(500);
                 QuickInit();
@@ -436,8 +437,8 @@ namespace Plugin.Selbetia.Ble
             if (finger == null)
             {
                 await Task.Delay(500);
-                QuickInit();
                 isinit = false;
+                QuickInit();
             }
             if (finger != null)
             {
@@ -681,8 +682,8 @@ namespace Plugin.Selbetia.Ble
             if (config == null)
             {
                 await Task.Delay(500);
-                QuickInit();
                 isinit = false;
+                QuickInit();
             }
             if (config != null)
             {

@@ -145,7 +145,7 @@ namespace Plugin.Selbetia.Ble
                 {
                     TimeSpan d = DateTime.Now.Subtract(old);
                     Ble.raw_data_count++;
-                    Ble.raw_data_ms += d.Milliseconds;
+                    Ble.raw_data_ms += (int)d.TotalMilliseconds;
                     if (Ble.raw_data_ms >= 1000)
                     {
                         Ble.raw_data_ms = 0;

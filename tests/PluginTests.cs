@@ -103,6 +103,16 @@ namespace Cardiolink.Tests
             await Until(() => { lock (charging) { return charging.Count > 0; } });
             Assert.True(charging[0]);
             dev.SelbetiaNotifyBatteryStatus(false);
+
+            // A call made before the services were found (as Ble.timer's may be) does not keep the next clock write from its retry.
+            dev.DisconnectDevice();
+            await Until(() => ble.AdapterConnectStatus == AdapterConnectStatus.Disconnect);
+            dev.ConnectToDevice();
+            Assert.ThrowsAny<Exception>(() => ((BleDevice)dev).QuickInit());
+            await Until(() => ble.AdapterConnectStatus == AdapterConnectStatus.Connected && Ble.gattServices != null);
+            dev.SelbetiaWriteRealTimeClock(written.AddYears(1));
+            await Task.Delay(1000);
+            Assert.InRange(await dev.SelbetiaReadRealTimeClock(), written.AddYears(1), written.AddYears(1).AddSeconds(10));
         }
 
         [Fact]

@@ -29,7 +29,13 @@ namespace Example
             IDev dev = await ble.GetKnownDevices(address, 5);
             Console.WriteLine("known device: " + dev.Name + " " + dev.Id);
             dev.ConnectToDevice();
-            while (ble.AdapterConnectStatus != AdapterConnectStatus.Connected) { await Task.Delay(200); }
+            for (int i = 0; i < 100 && ble.AdapterConnectStatus != AdapterConnectStatus.Connected; i++) { await Task.Delay(200); }
+            if (ble.AdapterConnectStatus != AdapterConnectStatus.Connected)
+            {
+                Console.WriteLine("not connected: " + ble.AdapterConnectStatus);
+                ble.Dispose();
+                return;
+            }
             await Task.Delay(1000);
             Console.WriteLine("connected device: " + ble.ShowConnectedDevices()?.Name);
 
