@@ -69,6 +69,13 @@ namespace App1.Droid
             }
         }
 
+        protected override void OnDestroy()
+        {
+            MessagingCenter.Unsubscribe<string>(this, "ble_call");
+            MessagingCenter.Unsubscribe<string>(this, "call");
+            base.OnDestroy();
+        }
+
         public void OpenSettings()
         {
             LocationManager locationManager = (LocationManager)global::Xamarin.Forms.Forms.Context.GetSystemService(Context.LocationService);
@@ -104,7 +111,7 @@ namespace App1.Droid
             if (type == "openble")
             {
                 adapter.Enable();
-                api.Data.ble_check = true;
+                api.Data.ble_check = adapter.IsEnabled;
             }
             else if (type == "check_status")
             {

@@ -67,6 +67,11 @@ namespace Xamarin.Forms
             lock (subs) subs.Add((subscriber, message, typeof(TSender), callback));
         }
 
+        public static void Unsubscribe<TSender>(object subscriber, string message) where TSender : class
+        {
+            lock (subs) subs.RemoveAll(s => s.subscriber == subscriber && s.message == message && s.sender == typeof(TSender));
+        }
+
         public static void Send<TSender>(TSender sender, string message) where TSender : class
         {
             List<Delegate> l;
